@@ -9,6 +9,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Runtime.ExceptionServices;
 using System.Security.Authentication;
+using LogLib;
 
 namespace AppleComponentSupport.SupportService
 {

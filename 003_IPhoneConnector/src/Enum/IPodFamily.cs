@@ -8,7 +8,6 @@ using System.ServiceProcess;
 
 using IPhoneConnector.Exceptions;
 using Microsoft.Win32;
-using Win32API;
 
 namespace IPhoneConnector.Enum
 {
