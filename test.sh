@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Restores, builds every part and runs all tests under Mono.
+# Builds the native stand-ins, restores, builds every part and runs all tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
+make -C stubs
+export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 dotnet test Project.sln

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LogLib;
+
+namespace IPhoneConnector
+{
+    /// <summary>
+    /// Starts the device side: loads the Apple driver, subscribes for device notifications,
+    /// creates and connects an IPhone for each device that comes, and disconnects it when it goes.
+    /// </summary>
+    public class DeviceManager
+    {
+        private readonly object _lock = new object();
+        private readonly Dictionary<IntPtr, IPhone> _phones = new Dictionary<IntPtr, IPhone>();
+        private readonly FileSystemAccess _access;
+        private readonly bool _supportWifi;
+        // Kept referenced while the driver holds it.
+        private DeviceNotificationCallback _callback;
+
+        public DeviceManager(FileSystemAccess access = FileSystemAccess.Standard, bool supportWifi = false)
+        {
+            _access = access;
+            _supportWifi = supportWifi;
+        }
+
+        /// <summary>A phone connected.</summary>
+        public event Action<IPhone> PhoneConnected;
+
+        /// <summary>A connected phone went.</summary>
+        public event Action<IPhone> PhoneDisconnected;
+
+        /// <summary>A device came but could not be connected (for example it asks for trust).</summary>
+        public event Action<IPhone, Exception> PhoneConnectFailed;
+
+        public IList<IPhone> Phones
+        {
+            get { lock (_lock) { return _phones.Values.ToList(); } }
+        }
+
+        /// <summary>
+        /// Loads the driver from the given paths and subscribes; false when the driver does not load
+        /// or the subscription fails.
+        /// </summary>
+        public bool Start(string mobileDevicePath, string cfDllPath, string coreFoundationFolder, string logFilePath)
+        {
+            if (!AppleMobileDeviceAPI.LoadiTunesMobileDeviceEx(mobileDevicePath, cfDllPath, coreFoundationFolder, logFilePath))
+            {
+                LogMessager.WriteInfo("Load iTunesMobileDevice failed: " + mobileDevicePath);
+                return false;
+            }
+            _callback = OnNotification;
+            AMDeviceNotification notification = new AMDeviceNotification();
+            return AppleMobileDeviceAPI.AMDeviceNotificationSubscribe(_callback, 0, 0, 0, ref notification) == AppleMobileDeviceConstantV9.kAMDSuccess;
+        }
+
+        public void Stop()
+        {
+            AppleMobileDeviceAPI.AMDeviceNotificationUnsubscribe();
+            foreach (IPhone phone in Phones)
+            {
+                Remove(phone.DeviceHandle);
+            }
+        }
+
+        private void OnNotification(ref AMDeviceNotificationCallbackInfo info)
+        {
+            if (info.msg == NotificationMessage.Connected)
+            {
+                Connect(info.dev_ptr);
+            }
+            else if (info.msg == NotificationMessage.Disconnected)
+            {
+                Remove(info.dev_ptr);
+            }
+        }
+
+        private void Connect(IntPtr device)
+        {
+            IPhone phone = new IPhone(device, _access, _supportWifi);
+            try
+            {
+                phone.InitDeviceConnect();
+            }
+            catch (Exception ex)
+            {
+                LogMessager.WriteInfo("Connect device failed: " + ex.Message);
+                PhoneConnectFailed?.Invoke(phone, ex);
+                return;
+            }
+            if (!phone.IsConnected)
+            {
+                PhoneConnectFailed?.Invoke(phone, null);
+                return;
+            }
+            lock (_lock)
+            {
+                _phones[device] = phone;
+            }
+            PhoneConnected?.Invoke(phone);
+        }
+
+        private void Remove(IntPtr device)
+        {
+            IPhone phone;
+            lock (_lock)
+            {
+                if (!_phones.TryGetValue(device, out phone))
+                {
+                    return;
+                }
+                _phones.Remove(device);
+            }
+            phone.OnDisconnect();
+            PhoneDisconnected?.Invoke(phone);
+        }
+    }
+}
