@@ -481,6 +481,19 @@ static int service_allowed(const device *dev, const char *name)
     return ERR_NO_SUCH_SERVICE;
 }
 
+/* Each service start is appended to the device's services.log ("start" or "secure", the name). */
+static void log_service(const device *dev, const char *how, const char *name)
+{
+    char path[4096];
+    FILE *log;
+    device_path(dev, "services.log", path, sizeof path);
+    log = fopen(path, "a");
+    if (log != NULL) {
+        fprintf(log, "%s %s\n", how, name);
+        fclose(log);
+    }
+}
+
 static int64_t new_connection(device *dev, const char *name)
 {
     connection *conn = calloc(1, sizeof *conn);
@@ -506,6 +519,8 @@ int AMDeviceStartService(device *dev, void *name, service **handle, void *unknow
     char *text = cfs_cstring(name);
     int result = text == NULL ? ERR_NO_SUCH_SERVICE : service_allowed(dev, text);
     (void)unknown;
+    if (text != NULL)
+        log_service(dev, "start", text);
     if (result == 0) {
         service *started = calloc(1, sizeof *started);
         started->dev = dev;
@@ -527,6 +542,8 @@ int AMDeviceSecureStartService(device *dev, void *name, void *unknown, int64_t *
     char *text = cfs_cstring(name);
     int result = text == NULL ? ERR_NO_SUCH_SERVICE : service_allowed(dev, text);
     (void)unknown;
+    if (text != NULL)
+        log_service(dev, "secure", text);
     if (result == 0)
         *connection_id = new_connection(dev, text);
     free(text);
