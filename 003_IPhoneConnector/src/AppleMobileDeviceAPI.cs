@@ -344,9 +344,9 @@ namespace IPhoneConnector
         /// <returns></returns>
         public static Int32 AFCFileRefOpen(IntPtr conn, string path, int mode, int unknown, out Int64 handle)
         {
-            // The path is sent as UTF-8 bytes with no terminating zero added, and the timeout is
+            // The path is sent as UTF-8 bytes ending in a terminating zero, and the timeout is
             // fixed at 3000.
-            return AFCFileRefOpen(conn, System.Text.Encoding.UTF8.GetBytes(path), mode, unknown, out handle, 3000);
+            return AFCFileRefOpen(conn, System.Text.Encoding.UTF8.GetBytes(path + "\0"), mode, unknown, out handle, 3000);
         }
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -375,7 +375,7 @@ namespace IPhoneConnector
             // lock.
             lock (lockFileOpen)
             {
-                rev = AFCFileInfoOpen(conn, System.Text.Encoding.UTF8.GetBytes(path), ref dir, timeout);
+                rev = AFCFileInfoOpen(conn, System.Text.Encoding.UTF8.GetBytes(path + "\0"), ref dir, timeout);
             }
             return rev;
         }
@@ -591,7 +591,7 @@ namespace IPhoneConnector
         {
             // As with AFCFileRefOpen, the path is sent as UTF-8 bytes and the timeout is fixed at
             // 3000.
-            return AFCDirectoryOpen(conn, System.Text.Encoding.UTF8.GetBytes(path), ref dir, 3000);
+            return AFCDirectoryOpen(conn, System.Text.Encoding.UTF8.GetBytes(path + "\0"), ref dir, 3000);
         }
 
         /// <summary>

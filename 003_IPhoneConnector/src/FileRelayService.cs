@@ -216,9 +216,8 @@ namespace IPhoneConnector
 
             }
 
-            // Reached when the send fails or the reply header cannot be read, and still returns
-            // true.
-            return true;
+            // Reached when the send fails or the reply header cannot be read: nothing was fetched.
+            return false;
         }
 
         /// <summary>
