@@ -28,6 +28,17 @@ namespace DeviceExample
                 var p = phone.IPhoneProperty;
                 Console.WriteLine("connected: {0} | {1} | {2} | iOS {3} | {4} | battery {5}%",
                     p["DeviceName"], p["ProductType"], phone.DeviceFamily, p["ProductVersion"], phone.SerialNumber, p["BatteryCurrentCapacity"]);
+
+                var sync = new MobileSyncService();
+                sync.InitSyncService(phone);
+                sync.StartMobileSyncService();
+                var reply = sync.MobileSyncStatus ? sync.StartQuerySessionWithDomain("com.apple.Contacts") : null;
+                Console.WriteLine("  sync query: {0}", reply == null ? "no reply" : string.Join(", ", reply));
+                sync.StopMobileSyncService();
+
+                string relayFile = Path.Combine(Path.GetTempPath(), "device-example", phone.SerialNumber + "-Network");
+                bool fetched = new FileRelayService(phone).GetFiles("Network", relayFile);
+                Console.WriteLine("  file relay: {0}", fetched ? new FileInfo(relayFile).Length + " bytes of Network" : "nothing fetched");
             };
             manager.PhoneDisconnected += phone => Console.WriteLine("disconnected: {0}", phone.SerialNumber);
             manager.PhoneConnectFailed += (phone, error) => Console.WriteLine("not connected: {0}", error == null ? "connect failed" : error.GetType().Name);
