@@ -7,6 +7,8 @@ using System.Net;
 using System.Net.Sockets;
 using SecurityLib;
 using SerializerLib;
+using Project.Structure.SEvent;
+using Project.Structure.SEvent.Events;
 using Service.RG;
 using Service.RG.Config;
 using Service.RG.Model;
@@ -149,6 +151,21 @@ namespace Tests
             URLManager.SetSwid(URLModuleType.TokenToExpire, URLPositionType.ActivateMessage);
             Assert.EndsWith("swid=TokenToExpire_ActivateMessage", URLManager.GetBuyURL(FeatureType.FullToolKit));
             Assert.Equal(URLModuleType.TokenToExpire, URLManager.LastURLModuleType);
+        }
+
+        [Fact]
+        public void ActivationChangesReachEverySubscriberOfTheOneEvent()
+        {
+            int calls = 0;
+            Action handler = () => calls++;
+            EventTool.GetEvent<EventActivationInfoChanged>().Subscribe(handler);
+            Assert.Same(EventTool.GetEvent<EventActivationInfoChanged>(), EventTool.GetEvent<EventActivationInfoChanged>());
+
+            EventTool.GetEvent<EventActivationInfoChanged>().Publish();
+            EventTool.GetEvent<EventActivationInfoChanged>().Unsubscribe(handler);
+            EventTool.GetEvent<EventActivationInfoChanged>().Publish();
+
+            Assert.Equal(1, calls);
         }
     }
 }
