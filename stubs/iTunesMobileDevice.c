@@ -391,12 +391,10 @@ void *AMDeviceCopyDeviceIdentifier(device *dev)
 
 int AMDeviceLookupApplications(device *dev, void *options, void **result)
 {
-    char path[4096];
     plist_t apps = NULL, found = plist_new_dict(), wanted = plist_dict_get_item(cfs_node(options), "ApplicationType");
     char *type = NULL;
     size_t length = 0;
     char *bytes = read_device_file(dev, "apps.plist", &length);
-    (void)path;
     if (bytes != NULL)
         plist_from_memory(bytes, (uint32_t)length, &apps);
     if (wanted != NULL)

@@ -11,11 +11,6 @@ namespace Tests
 {
     public class DeviceServiceTests : DeviceTest
     {
-        private string DeviceFolder(IPhone phone)
-        {
-            return Directory.GetDirectories(Root).Single(d => d.EndsWith(phone.SerialNumber));
-        }
-
         [Fact]
         public void MobileSyncQueriesAndPushesRecords()
         {

@@ -76,6 +76,12 @@ namespace Tests
             return WaitFor(() => condition() ? "" : null, milliseconds) != null;
         }
 
+        /// <summary>The folder of a device made with MakeDevice.</summary>
+        protected string DeviceFolder(IPhone phone)
+        {
+            return Directory.GetDirectories(Root).Single(d => d.EndsWith(phone.SerialNumber));
+        }
+
         protected static IPhone Phone(DeviceManager manager, string serial)
         {
             return WaitFor(() => manager.Phones.FirstOrDefault(p => p.SerialNumber == serial));

@@ -14,11 +14,6 @@ namespace Tests
         private const string Values = "BuildVersion=18B92\nIntegratedCircuitCardIdentity=8901260000000000001\n" +
             "InternationalMobileEquipmentIdentity=356000000000001\nPasswordProtected=1\ncom.apple.fmip/IsAssociated=1";
 
-        private static string Folder(IPhone phone, string root)
-        {
-            return Directory.GetDirectories(root).Single(d => d.EndsWith(phone.SerialNumber));
-        }
-
         [Fact]
         public void ValuesComeFromTheDevice()
         {
@@ -52,7 +47,7 @@ namespace Tests
         public void BatteryRefreshAndSetValueReadBack()
         {
             IPhone phone = Connect("VAL3");
-            string properties = Path.Combine(Folder(phone, Root), "properties");
+            string properties = Path.Combine(DeviceFolder(phone), "properties");
             File.AppendAllText(properties, "com.apple.mobile.battery/BatteryCurrentCapacity=12\n");
 
             phone.RefreshBatteryCurrentCapacity();
@@ -67,7 +62,7 @@ namespace Tests
         public void ItemExistsForAFileAFolderAndNotAMissingPath()
         {
             IPhone phone = Connect("AFC1");
-            string afc = Path.Combine(Folder(phone, Root), "afc");
+            string afc = Path.Combine(DeviceFolder(phone), "afc");
             Directory.CreateDirectory(Path.Combine(afc, "DCIM", "100APPLE"));
             File.WriteAllText(Path.Combine(afc, "DCIM", "100APPLE", "IMG_0001.JPG"), "jpeg");
             // "/Med/abc" and "/DCIM/100APPLE/12" are 8 and 16 bytes long: no padding follows them.
@@ -98,7 +93,7 @@ namespace Tests
             Assert.Equal("1", AppleMobileDeviceAPI.AMDeviceCopyValue(phone.DeviceHandle, "com.apple.mobile.backup", "WillEncrypt"));
             Assert.NotEqual(0, phone.ChangeBackupPassword(udid, "wrong", "second"));
             Assert.Equal(0, phone.ChangeBackupPassword(udid, "first", "second"));
-            Assert.Equal("second", File.ReadAllText(Path.Combine(Folder(phone, Root), "backup_password")));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(DeviceFolder(phone), "backup_password")));
         }
 
         [Fact]
@@ -110,7 +105,7 @@ namespace Tests
                 { "com.example.user", new Dictionary<string, object> { { "ApplicationType", "User" }, { "CFBundleDisplayName", "Example" } } },
                 { "com.apple.system", new Dictionary<string, object> { { "ApplicationType", "System" } } },
             };
-            File.WriteAllText(Path.Combine(Folder(phone, Root), "apps.plist"), PListReadWrite.writeXml(apps));
+            File.WriteAllText(Path.Combine(DeviceFolder(phone), "apps.plist"), PListReadWrite.writeXml(apps));
 
             Dictionary<string, object> settings = phone.GetiTunesSettings();
             Assert.Equal(false, settings["AutoSync"]);

@@ -53,7 +53,6 @@ namespace AppleComponentSupport.SupportService
         public string iTunesMobileDevicePath { get { return _iTunesMobileDevicePath; } }
         public string ATHPath { get { return _ATHPath; } }
         public string AppleMobileBackupPath { get { return _appleMobileBackup; } }
-        public bool CopyingComponent { get { return _CopyingComponent; } }
 
         public abstract void Init();
 
