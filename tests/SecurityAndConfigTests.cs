@@ -118,6 +118,12 @@ namespace Tests
         }
 
         [Fact]
+        public void DownloadFolderIsTheKnownFolderOfTheShell()
+        {
+            Assert.Equal(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Downloads"), PathProvider.GetDownloadSpecialFolder());
+        }
+
+        [Fact]
         public void ProjectNameIsTrimmedAndUnlistedNamesStay()
         {
             Assert.Equal("Other", PathProvider.MacthProjectName("  Other "));
