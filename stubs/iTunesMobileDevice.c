@@ -14,6 +14,7 @@
 #include <sys/stat.h>
 #include <unistd.h>
 #include "cfobject.h"
+#include "loader.h"
 
 #define MAX_DEVICES 64
 #define MAX_CONNECTIONS 1024
@@ -209,19 +210,6 @@ static device *find_device(const char *name)
 }
 
 /* ---------- loading ---------- */
-
-static int utf16_file_exists(const uint16_t *path)
-{
-    char narrow[4096];
-    size_t i;
-    struct stat info;
-    if (path == NULL)
-        return 0;
-    for (i = 0; path[i] != 0 && i < sizeof narrow - 1; i++)
-        narrow[i] = path[i] == '\\' ? '/' : (char)path[i];
-    narrow[i] = '\0';
-    return stat(narrow, &info) == 0 && S_ISREG(info.st_mode);
-}
 
 int32_t LoadiTunesMobileDevice(const uint16_t *mobile_device_path, const uint16_t *cf_dll_path, const uint16_t *cf_folder, const uint16_t *log_path)
 {
