@@ -110,11 +110,6 @@ void **cfs_boolean_slot(int value)
     return value ? &kCFBooleanTrue : &kCFBooleanFalse;
 }
 
-const void *cfs_dictionary_callbacks(int key)
-{
-    return key ? kCFTypeDictionaryKeyCallBacks : kCFTypeDictionaryValueCallBacks;
-}
-
 static volatile int subscriptions;
 
 void cfs_runloop_hold(int delta)

@@ -32,8 +32,6 @@ cfs_object *cfs_data(const void *bytes, size_t length);
 char *cfs_cstring(const void *object);
 /* The address of the pointer variable holding the true (1) or false (0) object. */
 void **cfs_boolean_slot(int value);
-/* The address of kCFTypeDictionaryKeyCallBacks (1) or kCFTypeDictionaryValueCallBacks (0). */
-const void *cfs_dictionary_callbacks(int key);
 /* Counts the live device subscriptions that CFRunLoopRun waits on. */
 void cfs_runloop_hold(int delta);
 

@@ -14,7 +14,6 @@
 #include <sys/stat.h>
 #include <unistd.h>
 #include "cfobject.h"
-#include "loader.h"
 
 #define MAX_DEVICES 64
 #define MAX_CONNECTIONS 1024
@@ -211,21 +210,27 @@ static device *find_device(const char *name)
 
 /* ---------- loading ---------- */
 
+/* Loading succeeds when the UTF-16 path the C# hands over names an existing file, as a loader would. */
+static int utf16_file_exists(const uint16_t *path)
+{
+    char narrow[4096];
+    size_t i;
+    struct stat info;
+    if (path == NULL)
+        return 0;
+    for (i = 0; path[i] != 0 && i < sizeof narrow - 1; i++)
+        narrow[i] = path[i] == '\\' ? '/' : (char)path[i];
+    narrow[i] = '\0';
+    return stat(narrow, &info) == 0 && S_ISREG(info.st_mode);
+}
+
 int32_t LoadiTunesMobileDevice(const uint16_t *mobile_device_path, const uint16_t *cf_dll_path, const uint16_t *cf_folder, const uint16_t *log_path)
 {
     (void)cf_dll_path; (void)cf_folder; (void)log_path;
     return utf16_file_exists(mobile_device_path);
 }
 
-void UnLoadiTunesMobileDeviec(void)
-{
-}
-
-void *kCFBooleanTrue(void) { return cfs_boolean_slot(1); }
 void *kCFBooleanFalse(void) { return cfs_boolean_slot(0); }
-
-const void *kCFTypeDictionaryKeyCallBacks(void) { return cfs_dictionary_callbacks(1); }
-const void *kCFTypeDictionaryValueCallBacks(void) { return cfs_dictionary_callbacks(0); }
 
 int AMSInitialize(void)
 {
@@ -446,12 +451,6 @@ int32_t AMDeviceEnterRecovery(device *dev)
     if (!device_has(dev, ""))
         return ERR_GENERAL;
     write_device_file(dev, "mode", "recovery\n", 9);
-    return 0;
-}
-
-int32_t AMRecoveryModeDeviceReboot(device *dev)
-{
-    write_device_file(dev, "mode", "normal\n", 7);
     return 0;
 }
 
@@ -853,8 +852,6 @@ static int64_t number_property(device *dev, const char *key)
 int64_t AMRestorableDeviceGetECID(device *dev) { return number_property(dev, "UniqueChipID"); }
 int32_t AMRestorableDeviceGetState(device *dev) { return (int32_t)number_property(dev, "State"); }
 int64_t AMRestorableDeviceGetProductType(device *dev) { return number_property(dev, "ProductType"); }
-int64_t AMRestorableDeviceGetBoardID(device *dev) { return number_property(dev, "BoardId"); }
-int64_t AMRestorableDeviceGetChipID(device *dev) { return number_property(dev, "ChipID"); }
 void *AMRestorableDeviceCopySerialNumber(device *dev) { return cfs_wrap(device_property(dev, NULL, "SerialNumber")); }
 void *AMRestorableDeviceCopyRecoveryModeDevice(device *dev) { return in_recovery(dev) ? dev : NULL; }
 int32_t AMRestorableDeviceCopyDFUModeDevice(device *dev) { (void)dev; return 0; }

@@ -157,15 +157,13 @@ namespace Tests
         public void ActivationChangesReachEverySubscriberOfTheOneEvent()
         {
             int calls = 0;
-            Action handler = () => calls++;
-            EventTool.GetEvent<EventActivationInfoChanged>().Subscribe(handler);
+            EventTool.GetEvent<EventActivationInfoChanged>().Subscribe(() => calls++);
+            EventTool.GetEvent<EventActivationInfoChanged>().Subscribe(() => calls++);
             Assert.Same(EventTool.GetEvent<EventActivationInfoChanged>(), EventTool.GetEvent<EventActivationInfoChanged>());
 
             EventTool.GetEvent<EventActivationInfoChanged>().Publish();
-            EventTool.GetEvent<EventActivationInfoChanged>().Unsubscribe(handler);
-            EventTool.GetEvent<EventActivationInfoChanged>().Publish();
 
-            Assert.Equal(1, calls);
+            Assert.Equal(2, calls);
         }
     }
 }

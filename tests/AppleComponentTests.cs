@@ -15,18 +15,20 @@ namespace Tests
 
         public AppleComponentTests()
         {
-            RemovePackages();
+            RemovePackagesAndDriver();
         }
 
         public override void Dispose()
         {
-            RemovePackages();
+            RemovePackagesAndDriver();
             base.Dispose();
         }
 
-        /// <summary>The component takes the first registered iTunes package: only the test's may be there.</summary>
-        private static void RemovePackages()
+        /// <summary>The component takes the first registered iTunes package, and copies into a machine-wide
+        /// driver folder: only the test's package may be there, and each test starts with no driver folder.</summary>
+        private void RemovePackagesAndDriver()
         {
+            if (Directory.Exists(_driver)) Directory.Delete(_driver, true);
             using (RegistryKey packages = Registry.CurrentUser.CreateSubKey(Packages))
             {
                 foreach (string name in packages.GetSubKeyNames())
@@ -75,11 +77,9 @@ namespace Tests
 
             IAppleComponent component = AppleComponentLoader.Prepare();
 
-            Assert.Equal(iTunesKind.Microsoft, component.Kind);
-            Assert.Equal(iTunesLevel.Low, component.Level);
             Assert.Equal(_driver, component.CoreFoundationFolder);
             Assert.Equal(Path.Combine(_driver, "iTunesMobileDevice.dll"), component.iTunesMobileDevicePath);
-            Assert.Equal(Path.Combine(_driver, "AirTrafficHost.dll"), component.AirTrafficHostPath);
+            Assert.Equal("ath", File.ReadAllText(Path.Combine(_driver, "AirTrafficHost.dll")));
             Assert.Equal("cf " + id, File.ReadAllText(Path.Combine(_driver, "CoreFoundation.dll")));
             Assert.Equal("driver32", File.ReadAllText(Path.Combine(_driver, "AMDS32", "iTunesMobileDevice.dll")));
             Assert.Equal(id, File.ReadAllText(Path.Combine(_driver, "UWPiTunesVersion.info")));
@@ -99,7 +99,6 @@ namespace Tests
             IAppleComponent component = AppleComponentLoader.Prepare();
 
             Assert.Equal("12.11.0.26", component.iTunesVersion);
-            Assert.Equal(iTunesLevel.High, component.Level);
             Assert.Equal(Path.Combine(_driver, "AMDS32", "MobileDevice.dll"), component.iTunesMobileDevicePath);
             Assert.Equal("cf " + id, File.ReadAllText(Path.Combine(_driver, "CoreFoundation.dll")));
         }
@@ -109,11 +108,8 @@ namespace Tests
         {
             IAppleComponent component = AppleComponentLoader.Prepare();
 
-            Assert.Equal(iTunesKind.None, component.Kind);
-            Assert.Equal("", component.iTunesPath);
             Assert.Equal("", component.iTunesMobileDevicePath);
             Assert.Equal("", component.CoreFoundationFolder);
-            Assert.Equal("", component.AirTrafficHostPath);
         }
     }
 }

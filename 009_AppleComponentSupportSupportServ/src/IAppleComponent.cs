@@ -45,14 +45,8 @@ namespace AppleComponentSupport.SupportService
             protected set { _iTunesVersion = value; }
         }
 
-        public string iTunesPath { get { return _iTunesPath; } }
-        public iTunesKind Kind { get { return _iTunesKind; } }
-        public iTunesLevel Level { get { return _iTunesLevel; } }
         public string CoreFoundationFolder { get { return _coreFoundationFolder; } }
-        public string AirTrafficHostPath { get { return _airTrafficHostPath; } }
         public string iTunesMobileDevicePath { get { return _iTunesMobileDevicePath; } }
-        public string ATHPath { get { return _ATHPath; } }
-        public string AppleMobileBackupPath { get { return _appleMobileBackup; } }
 
         public abstract void Init();
 

@@ -56,21 +56,13 @@ namespace HttpLib
         }
 
         /// <summary>
-        /// Sends the request with body (none when empty). A status that is not a success still
+        /// Sends the request. A status that is not a success still
         /// gives a response with its code; no connection gives null.
         /// </summary>
         public HttpResponse GetDownloadResponse(string body)
         {
             try
             {
-                if (!string.IsNullOrEmpty(body))
-                {
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                    using (Stream requestStream = _request.GetRequestStream())
-                    {
-                        requestStream.Write(bytes, 0, bytes.Length);
-                    }
-                }
                 return ToResponse((HttpWebResponse)_request.GetResponse());
             }
             catch (WebException ex)

@@ -13,11 +13,6 @@ namespace Project.Structure.SEvent
             lock (_handlers) _handlers.Add(handler);
         }
 
-        public void Unsubscribe(Action handler)
-        {
-            lock (_handlers) _handlers.Remove(handler);
-        }
-
         public void Publish()
         {
             Action[] handlers;

@@ -25,7 +25,6 @@ namespace Module.Base.ViewModel.DialogWindow
     /// <summary>The buttons of a confirmation window.</summary>
     public enum DialogWindowButtonType
     {
-        OK_Cancel,
         Cancel_Bind,
         Sign_Out
     }
