@@ -252,6 +252,36 @@ static restorable_callback restorable_subscriber;
 static void *restorable_context;
 static int watching;
 static pthread_t watcher;
+static __thread int delivering;   /* this thread is a delivery thread */
+
+typedef struct delivery {
+    notification_info *info;   /* for the device subscriber, or */
+    device *restorable;        /* a restorable device that came */
+} delivery;
+
+static void *deliver_on_thread(void *argument)
+{
+    delivery *what = argument;
+    device_callback to_subscriber = subscriber;
+    restorable_callback to_restorable = restorable_subscriber;
+    delivering = 1;
+    if (what->info != NULL && to_subscriber != NULL)
+        to_subscriber(what->info);
+    else if (what->restorable != NULL && to_restorable != NULL)
+        to_restorable(what->restorable, 0, restorable_context);
+    return NULL;
+}
+
+/* Calls into the program run on a short-lived thread of their own, waited for here, as the
+ * runtime keeps every thread that has run its code: Mono waits for such threads at exit, so a
+ * long-lived watcher that called back would keep the process from ending when Main returns. */
+static void deliver(notification_info *info, device *restorable)
+{
+    delivery what = { info, restorable };
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, deliver_on_thread, &what) == 0)
+        pthread_join(thread, NULL);
+}
 
 static void scan_devices(void)
 {
@@ -274,12 +304,12 @@ static void scan_devices(void)
         if (subscriber != NULL && normal != dev->normal) {
             notification_info info = { dev, normal ? 1 : 2 };
             dev->normal = normal;
-            subscriber(&info);
+            deliver(&info, NULL);
         }
         if (restorable_subscriber != NULL && recovery != dev->restorable) {
             dev->restorable = recovery;
             if (recovery)
-                restorable_subscriber(dev, 0, restorable_context);
+                deliver(NULL, dev);
         }
     }
 }
@@ -323,7 +353,7 @@ int AMDeviceNotificationUnsubscribe(void *notification)
         devices[i].normal = 0;
     if (restorable_subscriber == NULL && watching) {
         watching = 0;
-        if (!pthread_equal(pthread_self(), watcher))
+        if (!delivering)
             pthread_join(watcher, NULL);
     }
     cfs_runloop_hold(-1);
@@ -332,9 +362,12 @@ int AMDeviceNotificationUnsubscribe(void *notification)
 
 int32_t AMRestorableDeviceRegisterForNotifications(restorable_callback callback, void *context, void *error)
 {
+    int i;
     (void)error;
     restorable_context = context;
     restorable_subscriber = callback;
+    for (i = 0; i < device_count; i++)
+        devices[i].restorable = 0;
     start_watching();
     return 0;
 }
@@ -852,7 +885,11 @@ static int64_t number_property(device *dev, const char *key)
 int64_t AMRestorableDeviceGetECID(device *dev) { return number_property(dev, "UniqueChipID"); }
 int32_t AMRestorableDeviceGetState(device *dev) { return (int32_t)number_property(dev, "State"); }
 int64_t AMRestorableDeviceGetProductType(device *dev) { return number_property(dev, "ProductType"); }
-void *AMRestorableDeviceCopySerialNumber(device *dev) { return cfs_wrap(device_property(dev, NULL, "SerialNumber")); }
+void *AMRestorableDeviceCopySerialNumber(device *dev)
+{
+    plist_t serial = device_property(dev, "recovery", "SerialNumber");
+    return cfs_wrap(serial != NULL ? serial : device_property(dev, NULL, "SerialNumber"));
+}
 void *AMRestorableDeviceCopyRecoveryModeDevice(device *dev) { return in_recovery(dev) ? dev : NULL; }
 int32_t AMRestorableDeviceCopyDFUModeDevice(device *dev) { (void)dev; return 0; }
 int32_t AMRestorableDeviceCopyRestoreModeDevice(device *dev) { (void)dev; return 0; }

@@ -12,23 +12,11 @@ namespace Tests
 {
     public class RestoreTests : DeviceTest
     {
-        // Registered once for the process, as the driver keeps the callback.
-        private static readonly List<IntPtr> Restorable = new List<IntPtr>();
-        private static RestorableDeviceRegisterForNotificationCallback _callback;
-
         private readonly List<string[]> _events = new List<string[]>();
 
         public RestoreTests()
         {
             RestoreIPSWCore.RestoreIPSWProgressEvent += OnProgress;
-            if (_callback == null)
-            {
-                _callback = (device, eventValue, context) => { lock (Restorable) Restorable.Add(device); };
-                unsafe
-                {
-                    AppleMobileDeviceAPI.AMRestorableDeviceRegisterForNotifications(_callback, null, null);
-                }
-            }
         }
 
         public override void Dispose()
@@ -47,16 +35,18 @@ namespace Tests
             lock (_events) return _events.LastOrDefault();
         }
 
-        /// <summary>A connected phone put into recovery, and the restorable device it becomes.</summary>
+        /// <summary>A connected phone put into recovery, and the restorable device DeviceManager hands on.</summary>
         private IntPtr RecoveryDevice(string serial, string folderExtra)
         {
-            IPhone phone = Connect(serial, extra: folderExtra);
-            int before;
-            lock (Restorable) before = Restorable.Count;
+            MakeDevice(serial, extra: folderExtra);
+            DeviceManager manager = Start();
+            var restorable = new List<IntPtr>();
+            manager.RestorableDeviceConnected += device => { lock (restorable) restorable.Add(device); };
+            IPhone phone = Phone(manager, serial);
             Assert.Equal(0, RestoreIPSWCore.DeviceEnterRecovery(phone));
             Assert.True(WaitUntil(() => !phone.IsConnected));
-            Assert.True(WaitUntil(() => { lock (Restorable) return Restorable.Count > before; }));
-            lock (Restorable) return Restorable.Last();
+            Assert.True(WaitUntil(() => { lock (restorable) return restorable.Count == 1; }));
+            return restorable[0];
         }
 
         private string MakeIpsw()
@@ -74,13 +64,13 @@ namespace Tests
         [Fact]
         public void RecoveryDeviceRestoresInUpdateAndEraseMode()
         {
-            IntPtr device = RecoveryDevice("RST1", "recovery/State=2\nrecovery/ProductType=0x8030");
+            IntPtr device = RecoveryDevice("RST1", "recovery/State=2\nrecovery/ProductType=0x8030\nrecovery/SerialNumber=RST1-RECOVERY");
             string folder = Directory.GetDirectories(Root).Single(d => d.EndsWith("RST1"));
 
             Assert.Equal(1234567890123L, RestoreIPSWCore.GetRestorableDeviceGetECID(device));
             Assert.Equal(2, RestoreIPSWCore.GetRestorableDeviceGetState(device));
             Assert.Equal("8030", AppleMobileDeviceAPI.GetRecoveryModeDeviceGetProductCodeEx(device));
-            Assert.Equal("RST1", AppleMobileDeviceAPI.GetAMRestorableDeviceCopySerialNumber(device));
+            Assert.Equal("RST1-RECOVERY", AppleMobileDeviceAPI.GetAMRestorableDeviceCopySerialNumber(device));
             Assert.Equal(0, RestoreIPSWCore.GetRestorableDeviceGetECID(IntPtr.Zero));
             Assert.Equal("", AppleMobileDeviceAPI.GetRecoveryModeDeviceGetProductCodeEx(IntPtr.Zero));
 

@@ -7,7 +7,8 @@ namespace IPhoneConnector
 {
     /// <summary>
     /// Starts the device side: loads the Apple driver, subscribes for device notifications,
-    /// creates and connects an IPhone for each device that comes, and disconnects it when it goes.
+    /// creates and connects an IPhone for each device that comes, and disconnects it when it goes;
+    /// registers for restorable (recovery mode) devices and hands each one that comes on.
     /// </summary>
     public class DeviceManager
     {
@@ -17,6 +18,9 @@ namespace IPhoneConnector
         private readonly bool _supportWifi;
         // Kept referenced while the driver holds it.
         private DeviceNotificationCallback _callback;
+        // The driver has no unregister call for restorable devices, so the latest registration is
+        // kept referenced for the whole process.
+        private static RestorableDeviceRegisterForNotificationCallback _restorableCallback;
 
         public DeviceManager(FileSystemAccess access = FileSystemAccess.Standard, bool supportWifi = false)
         {
@@ -33,14 +37,17 @@ namespace IPhoneConnector
         /// <summary>A device came but could not be connected (for example it asks for trust).</summary>
         public event Action<IPhone, Exception> PhoneConnectFailed;
 
+        /// <summary>A device in recovery mode came: its handle, as RestoreIPSWCore takes it.</summary>
+        public event Action<IntPtr> RestorableDeviceConnected;
+
         public IList<IPhone> Phones
         {
             get { lock (_lock) { return _phones.Values.ToList(); } }
         }
 
         /// <summary>
-        /// Loads the driver from the given paths and subscribes; false when the driver does not load
-        /// or the subscription fails.
+        /// Loads the driver from the given paths, subscribes and registers for restorable devices;
+        /// false when the driver does not load or the subscription fails.
         /// </summary>
         public bool Start(string mobileDevicePath, string cfDllPath, string coreFoundationFolder, string logFilePath)
         {
@@ -51,7 +58,23 @@ namespace IPhoneConnector
             }
             _callback = OnNotification;
             AMDeviceNotification notification = new AMDeviceNotification();
-            return AppleMobileDeviceAPI.AMDeviceNotificationSubscribe(_callback, 0, 0, 0, ref notification) == AppleMobileDeviceConstantV9.kAMDSuccess;
+            if (AppleMobileDeviceAPI.AMDeviceNotificationSubscribe(_callback, 0, 0, 0, ref notification) != AppleMobileDeviceConstantV9.kAMDSuccess)
+            {
+                return false;
+            }
+            // Event 0: the device came (1: it went).
+            _restorableCallback = (device, eventValue, context) =>
+            {
+                if (eventValue == 0)
+                {
+                    RestorableDeviceConnected?.Invoke(device);
+                }
+            };
+            unsafe
+            {
+                AppleMobileDeviceAPI.AMRestorableDeviceRegisterForNotifications(_restorableCallback, null, null);
+            }
+            return true;
         }
 
         public void Stop()
