@@ -129,5 +129,11 @@ namespace Tests
             Assert.Equal("Value", ((Dictionary<string, object>)PListReadWrite.readPlist(data))["Key"]);
             Assert.Null(AppleMobileDeviceAPI.GetXmlFileData(Path.Combine(Root, "missing.plist")));
         }
+
+        [Fact]
+        public void PhoneWithoutiTunesSettingsGivesNoSettings()
+        {
+            Assert.Null(Connect("NOIT").GetiTunesSettings());
+        }
     }
 }

@@ -13,8 +13,13 @@ namespace PlistLib
     /// </summary>
     public static class PListReadWrite
     {
+        /// <summary>The property list in data; null for no data.</summary>
         public static object readPlist(byte[] data)
         {
+            if (data == null || data.Length == 0)
+            {
+                return null;
+            }
             return ToManaged(PropertyListParser.Parse(data));
         }
 
