@@ -190,7 +190,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MakeZipFileWritesEntriesWithPasswordAndComment()
+        public void MakeZipFileWritesEntriesWithPasswordAndCommentThatUnzipWithProgress()
         {
             string src = @"\\tmp\tests-" + Id + @"\src";
             Write("src/a.txt", "alpha");
@@ -207,6 +207,12 @@ namespace Tests
                 Assert.True(entries.All(e => e.IsCrypted));
                 Assert.Equal("alpha", new StreamReader(zip.GetInputStream(entries[0])).ReadToEnd());
             }
+
+            var progress = new List<long[]>();
+            string outDir = Path.Combine(Folder, "out");
+            Assert.Equal(0, ZipClass.UnMakeZipFolder(Path.Combine(Folder, "out.zip"), outDir, "pw", (done, total) => progress.Add(new[] { done, total })));
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(outDir, "src/b.txt")));
+            Assert.Equal(new long[] { 9, 9 }, progress.Last());
         }
 
         [Fact]
@@ -228,7 +234,7 @@ namespace Tests
             Assert.Equal("12345", File.ReadAllText(Path.Combine(outDir, "a.txt")));
             Assert.Equal("678", File.ReadAllText(Path.Combine(outDir, "sub/b.txt")));
             Assert.Equal(new long[] { 8, 8 }, progress.Last());
-            Assert.Equal(8, ZipClass.GetFileTotalLength(zip));
+            Assert.Equal(8, ZipClass.GetFileTotalLength(zip, null));
 
             Assert.Equal(0, ZipClass.UnMakeZipFolder(MakeZip("../evil.txt", "bad", "c.txt", "c"), outDir, null));
             Assert.False(File.Exists(Path.Combine(Folder, "evil.txt")));

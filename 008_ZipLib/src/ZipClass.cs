@@ -134,13 +134,15 @@ namespace ZipLib
 
         /// <summary>
         /// Sums the uncompressed sizes declared in the entry headers; entries with an unknown size
-        /// contribute -1, so the sum can come out at or below zero.
+        /// contribute -1, so the sum can come out at or below zero. The password opens encrypted entries.
         /// </summary>
-        public static long GetFileTotalLength(string zipPath)
+        public static long GetFileTotalLength(string zipPath, string password)
         {
             long sum = 0;
             using (ZipInputStream unzipStream = new ZipInputStream(File.OpenRead(zipPath)))
             {
+                if (password != null && password.Length > 0)
+                    unzipStream.Password = password;
                 ZipEntry theEntry = unzipStream.GetNextEntry();
                 while (theEntry != null)
                 {
@@ -171,7 +173,7 @@ namespace ZipLib
             long totalSize = 0;
             if (progressEvent != null)
             {
-                totalSize = GetFileTotalLength(zipPath);
+                totalSize = GetFileTotalLength(zipPath, password);
                 if (totalSize <= 0)
                 {
                     LogLib.LogMessager.WriteInfo("Get files total size failed:" + zipPath);
