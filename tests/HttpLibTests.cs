@@ -18,6 +18,7 @@ namespace Tests
         private readonly HttpListener _listener = new HttpListener();
         private readonly byte[] _content = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
         private readonly List<string> _ranges = new List<string>();
+        private bool _cutSecondChunkOnce;
         private readonly string _url;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "download-" + Guid.NewGuid().ToString("N"));
 
@@ -58,6 +59,13 @@ namespace Tests
                     response.StatusCode = 206;
                 }
                 response.ContentLength64 = to - from + 1;
+                if (_cutSecondChunkOnce && from == 1000)
+                {
+                    _cutSecondChunkOnce = false;
+                    response.OutputStream.Write(_content, (int)from, 500);
+                    response.Abort();
+                    continue;
+                }
                 response.OutputStream.Write(_content, (int)from, (int)(to - from + 1));
                 response.Close();
             }
@@ -94,6 +102,19 @@ namespace Tests
 
             Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo.bin")));
             Assert.Equal(new[] { "bytes=1200-2199", "bytes=2200-2499" }, _ranges);
+        }
+
+        [Fact]
+        public void ConnectionCutInAChunkAnswersFalseAndTheNextCallResumes()
+        {
+            _cutSecondChunkOnce = true;
+
+            Assert.False(Download("photo.bin", size: _content.Length));
+            Assert.False(File.Exists(Path.Combine(_folder, "photo.bin")));
+            Assert.True(Download("photo.bin", size: _content.Length));
+
+            Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo.bin")));
+            Assert.Equal(new[] { "bytes=0-999", "bytes=1000-1999", "bytes=1000-1999", "bytes=2000-2499" }, _ranges);
         }
 
         [Fact]

@@ -56,8 +56,8 @@ namespace HttpLib
         }
 
         /// <summary>
-        /// Sends the request. A status that is not a success still
-        /// gives a response with its code; no connection gives null.
+        /// Sends the request. A status that is not a success still gives a response with its code;
+        /// no connection, or one that drops in the body, gives null.
         /// </summary>
         public HttpResponse GetDownloadResponse(string body)
         {
@@ -70,11 +70,17 @@ namespace HttpLib
                 LogMessager.WriteInfo("Download request exception:" + ex.Message);
                 return ex.Response is HttpWebResponse response ? ToResponse(response) : null;
             }
+            catch (IOException ex)
+            {
+                LogMessager.WriteInfo("Download response exception:" + ex.Message);
+                return null;
+            }
         }
 
         /// <summary>
         /// The body is read whole (a chunk at most) and the response closed, so that its
-        /// connection is free for the next request: DownloadFile never closes the stream.
+        /// connection is free for the next request: DownloadFile never closes the stream. A body
+        /// that ends short of its Content-Length (the connection dropped) is a failed request: null.
         /// </summary>
         private static HttpResponse ToResponse(HttpWebResponse response)
         {
@@ -82,6 +88,11 @@ namespace HttpLib
             {
                 var body = new MemoryStream();
                 response.GetResponseStream().CopyTo(body);
+                if (response.ContentLength >= 0 && body.Length < response.ContentLength)
+                {
+                    LogMessager.WriteInfo("Download response ended short of its length: " + body.Length + " of " + response.ContentLength);
+                    return null;
+                }
                 body.Position = 0;
                 return new HttpResponse { ResponseCode = response.StatusCode.ToString(), ResponseStream = body };
             }
