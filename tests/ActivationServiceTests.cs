@@ -67,6 +67,12 @@ namespace Tests
             state.Users.Add(new UserInfomation { Email = "b@example.com", OrderCode = "CODE-B", Orders = new List<OrderInfomation> { expired } });
             state.UsedOrders.Add(new UsedOrder { FeatureType = FeatureType.FirmwareRestore, Email = "a@example.com", Code = "CODE-A", OrderId = "A1" });
             state.UsedOrders.Add(new UsedOrder { FeatureType = FeatureType.BackupAndRestore, Email = "a@example.com", Code = "CODE-A", OrderId = "A2" });
+            return Load(state);
+        }
+
+        /// <summary>Writes a saved state the way SaveConfig writes it and loads it.</summary>
+        private static ActivationService Load(ActivationState state)
+        {
             File.WriteAllText(ActivationService.ConfigFilePath, AESManage.AESEncrypt(SerializerHelper.SerializerObject(state), false));
             return new ActivationService();
         }
@@ -122,6 +128,24 @@ namespace Tests
             service.UnbindUser("a@example.com", "CODE-A");
             Assert.False(service.HasBindInfo());
             Assert.Empty(service.GetAllUser());
+        }
+
+        [Fact]
+        public void FullToolkitOrderInUseCoversEachFeatureWithoutAnOrderOfItsOwn()
+        {
+            var state = new ActivationState();
+            state.Users.Add(new UserInfomation { Email = "f@example.com", OrderCode = "CODE-F", Orders = new List<OrderInfomation>
+            {
+                Order("F1", FeatureType.FullToolKit, "f@example.com", "CODE-F"),
+                Order("F2", FeatureType.FirmwareRestore, "f@example.com", "CODE-F"),
+            } });
+            state.UsedOrders.Add(new UsedOrder { FeatureType = FeatureType.FullToolKit, Email = "f@example.com", Code = "CODE-F", OrderId = "F1" });
+            state.UsedOrders.Add(new UsedOrder { FeatureType = FeatureType.FirmwareRestore, Email = "f@example.com", Code = "CODE-F", OrderId = "F2" });
+            ActivationService service = Load(state);
+
+            Assert.Equal("F1", service.GetUsedFeatureInfo(FeatureType.BackupAndRestore).OrderId);
+            Assert.Equal("F1", service.GetUsedFeatureInfo(FeatureType.FullToolKit).OrderId);
+            Assert.Equal("F2", service.GetUsedFeatureInfo(FeatureType.FirmwareRestore).OrderId);
         }
 
         [Fact]

@@ -129,14 +129,22 @@ namespace Service.RG
             }
         }
 
-        /// <summary>The order the feature uses, null when none.</summary>
+        /// <summary>
+        /// The order the feature uses; a feature with no order of its own in use is covered by the
+        /// Full Toolkit order in use. Null when neither is.
+        /// </summary>
         public OrderInfomation GetUsedFeatureInfo(FeatureType featureType)
         {
             lock (_lock)
             {
-                UsedOrder used = _state.UsedOrders.FirstOrDefault(u => u.FeatureType == featureType);
-                return used == null ? null : Orders().FirstOrDefault(o => o.OrderId == used.OrderId && o.Code == used.Code && o.Email == used.Email);
+                return UsedOrderOf(featureType) ?? UsedOrderOf(FeatureType.FullToolKit);
             }
+        }
+
+        private OrderInfomation UsedOrderOf(FeatureType featureType)
+        {
+            UsedOrder used = _state.UsedOrders.FirstOrDefault(u => u.FeatureType == featureType);
+            return used == null ? null : Orders().FirstOrDefault(o => o.OrderId == used.OrderId && o.Code == used.Code && o.Email == used.Email);
         }
 
         /// <summary>Every known order of the feature (never null).</summary>
