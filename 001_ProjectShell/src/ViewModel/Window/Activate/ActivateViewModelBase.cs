@@ -314,6 +314,8 @@ namespace Project.Shell.ViewModel.Window.Activate
                         // features selects "Activate_Tips" formatted with 3.
                         string tip = GetResourceStringValue(this.FeatureInfos.Count > 1 ? "Activate_Tips" : "Activate_Tip");
                         this.ConfirmFeature_Tip = string.Format(tip, this.FeatureInfos.Count);
+                        // The entry popup would stay on top of the confirm list: it closes.
+                        this.IsOpenActivateView = false;
                         this.IsShowConfirmView = true;
                     }
                     else
