@@ -9,7 +9,8 @@ namespace LicenseServer
     /// Stand-in for the licence server, which cannot be had here. It listens on 127.0.0.1 at the
     /// port given as the argument (default 8765), answers the connectivity check (GET /ping) and
     /// refuses every verify and bind (POST /verify, /bind) with an error message. It never lets a
-    /// code through.
+    /// code through. It also stands in for the buy page (GET /buy, billing): a plain page saying
+    /// that nothing can be bought here; it sells nothing and marks nothing paid.
     /// </summary>
     internal static class Program
     {
@@ -24,8 +25,14 @@ namespace LicenseServer
             {
                 HttpListenerContext context = listener.GetContext();
                 string path = context.Request.Url.AbsolutePath;
-                string body;
-                if (context.Request.HttpMethod == "GET" && path == "/ping")
+                string body, type = "application/json";
+                if (context.Request.HttpMethod == "GET" && path == "/buy")
+                {
+                    context.Response.StatusCode = 200;
+                    type = "text/html; charset=utf-8";
+                    body = "<html><body><p>Nothing can be bought here: this buy page is a stand-in and sells nothing.</p></body></html>";
+                }
+                else if (context.Request.HttpMethod == "GET" && path == "/ping")
                 {
                     context.Response.StatusCode = 200;
                     body = "{\"Message\":\"ok\"}";
@@ -42,7 +49,7 @@ namespace LicenseServer
                     body = "{\"Message\":\"Not found.\"}";
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.ContentType = "application/json";
+                context.Response.ContentType = type;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
