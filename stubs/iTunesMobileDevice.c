@@ -5,7 +5,9 @@
  * value comes from there (see README.md, "Fake devices"). Only the functions that the project's
  * C# code calls are here.
  */
+#define _GNU_SOURCE
 #include <dirent.h>
+#include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -250,13 +252,13 @@ typedef void (*restorable_callback)(void *device, int32_t event, void *context);
 static device_callback subscriber;
 static restorable_callback restorable_subscriber;
 static void *restorable_context;
-static int watching;
+static volatile int watching;
 static pthread_t watcher;
-static __thread int delivering;   /* this thread is a delivery thread */
 
 typedef struct delivery {
-    notification_info *info;   /* for the device subscriber, or */
+    notification_info info;    /* for the device subscriber (info.dev set), or */
     device *restorable;        /* a restorable device that came */
+    volatile int done;
 } delivery;
 
 static void *deliver_on_thread(void *argument)
@@ -264,23 +266,45 @@ static void *deliver_on_thread(void *argument)
     delivery *what = argument;
     device_callback to_subscriber = subscriber;
     restorable_callback to_restorable = restorable_subscriber;
-    delivering = 1;
-    if (what->info != NULL && to_subscriber != NULL)
-        to_subscriber(what->info);
+    if (what->info.dev != NULL && to_subscriber != NULL)
+        to_subscriber(&what->info);
     else if (what->restorable != NULL && to_restorable != NULL)
         to_restorable(what->restorable, 0, restorable_context);
+    what->done = 1;
     return NULL;
 }
 
 /* Calls into the program run on a short-lived thread of their own, waited for here, as the
  * runtime keeps every thread that has run its code: Mono waits for such threads at exit, so a
- * long-lived watcher that called back would keep the process from ending when Main returns. */
+ * long-lived watcher that called back would keep the process from ending when Main returns.
+ * Once the program has returned from Main, Mono lets no thread in (a thread that tries is held,
+ * or fails), so nothing more is called then, and a call not yet done when watching stops is
+ * left behind. */
 static void deliver(notification_info *info, device *restorable)
 {
-    delivery what = { info, restorable };
+    static int (*runtime_ending)(void);
+    delivery *what;
     pthread_t thread;
-    if (pthread_create(&thread, NULL, deliver_on_thread, &what) == 0)
+    if (runtime_ending == NULL)
+        runtime_ending = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+    if (!watching || (runtime_ending != NULL && runtime_ending()))
+        return;
+    what = calloc(1, sizeof *what);
+    if (info != NULL)
+        what->info = *info;
+    what->restorable = restorable;
+    if (pthread_create(&thread, NULL, deliver_on_thread, what) != 0) {
+        free(what);
+        return;
+    }
+    while (!what->done && watching)
+        usleep(1000);
+    if (what->done) {
         pthread_join(thread, NULL);
+        free(what);
+    } else {
+        pthread_detach(thread);
+    }
 }
 
 static void scan_devices(void)
@@ -332,6 +356,16 @@ static void start_watching(void)
     }
 }
 
+/* The runtime unloads this library when the program ends: the watcher stops first, as its code
+ * goes with the library. */
+__attribute__((destructor)) static void stop_watching(void)
+{
+    if (watching && !pthread_equal(pthread_self(), watcher)) {
+        watching = 0;
+        pthread_join(watcher, NULL);
+    }
+}
+
 int AMDeviceNotificationSubscribe(device_callback callback, uint32_t unused1, uint32_t unused2, uint32_t unused3, void **notification)
 {
     (void)unused1; (void)unused2; (void)unused3;
@@ -353,8 +387,7 @@ int AMDeviceNotificationUnsubscribe(void *notification)
         devices[i].normal = 0;
     if (restorable_subscriber == NULL && watching) {
         watching = 0;
-        if (!delivering)
-            pthread_join(watcher, NULL);
+        pthread_join(watcher, NULL);
     }
     cfs_runloop_hold(-1);
     return 0;
