@@ -274,12 +274,9 @@ static void *deliver_on_thread(void *argument)
     return NULL;
 }
 
-/* Calls into the program run on a short-lived thread of their own, waited for here, as the
- * runtime keeps every thread that has run its code: Mono waits for such threads at exit, so a
- * long-lived watcher that called back would keep the process from ending when Main returns.
- * Once the program has returned from Main, Mono lets no thread in (a thread that tries is held,
- * or fails), so nothing more is called then, and a call not yet done when watching stops is
- * left behind. */
+/* Each call into the program runs on a short-lived thread, waited for here: Mono waits at exit
+ * for every thread that has run managed code. Once Mono shuts down it lets no thread in, so
+ * nothing is called then, and a call not done when watching stops is left behind. */
 static void deliver(notification_info *info, device *restorable)
 {
     static int (*runtime_ending)(void);
@@ -356,8 +353,7 @@ static void start_watching(void)
     }
 }
 
-/* The runtime unloads this library when the program ends: the watcher stops first, as its code
- * goes with the library. */
+/* Mono unloads this library at exit: the watcher stops first. */
 __attribute__((destructor)) static void stop_watching(void)
 {
     if (watching && !pthread_equal(pthread_self(), watcher)) {

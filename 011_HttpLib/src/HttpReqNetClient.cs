@@ -90,7 +90,7 @@ namespace HttpLib
                 response.GetResponseStream().CopyTo(body);
                 if (response.ContentLength >= 0 && body.Length < response.ContentLength)
                 {
-                    LogMessager.WriteInfo("Download response ended short of its length: " + body.Length + " of " + response.ContentLength);
+                    LogMessager.WriteInfo("Download response cut short");
                     return null;
                 }
                 body.Position = 0;

@@ -9,8 +9,7 @@ namespace LicenseServer
     /// Stand-in for the licence server, which cannot be had here. It listens on 127.0.0.1 at the
     /// port given as the argument (default 8765), answers the connectivity check (GET /ping) and
     /// refuses every verify and bind (POST /verify, /bind) with an error message. It never lets a
-    /// code through. It also stands in for the buy page (GET /buy, billing): a plain page saying
-    /// that nothing can be bought here; it sells nothing and marks nothing paid.
+    /// code through. The buy page (GET /buy) says that nothing can be bought here.
     /// </summary>
     internal static class Program
     {
@@ -30,7 +29,7 @@ namespace LicenseServer
                 {
                     context.Response.StatusCode = 200;
                     type = "text/html; charset=utf-8";
-                    body = "<html><body><p>Nothing can be bought here: this buy page is a stand-in and sells nothing.</p></body></html>";
+                    body = "<html><body><p>Nothing can be bought here.</p></body></html>";
                 }
                 else if (context.Request.HttpMethod == "GET" && path == "/ping")
                 {
