@@ -899,12 +899,17 @@ int AFCKeyValueClose(key_values *values)
 
 /* ---------- restorable (recovery mode) devices ---------- */
 
-static int64_t number_property(device *dev, const char *key)
+/* A recovery value: under recovery/ first, else at the top level. */
+static plist_t recovery_property(device *dev, const char *key)
 {
     plist_t value = device_property(dev, "recovery", key);
+    return value != NULL ? value : device_property(dev, NULL, key);
+}
+
+static int64_t number_property(device *dev, const char *key)
+{
+    plist_t value = recovery_property(dev, key);
     int64_t number = 0;
-    if (value == NULL)
-        value = device_property(dev, NULL, key);
     if (value != NULL && plist_get_node_type(value) == PLIST_UINT)
         plist_get_uint_val(value, (uint64_t *)&number);
     plist_free(value);
@@ -914,11 +919,7 @@ static int64_t number_property(device *dev, const char *key)
 int64_t AMRestorableDeviceGetECID(device *dev) { return number_property(dev, "UniqueChipID"); }
 int32_t AMRestorableDeviceGetState(device *dev) { return (int32_t)number_property(dev, "State"); }
 int64_t AMRestorableDeviceGetProductType(device *dev) { return number_property(dev, "ProductType"); }
-void *AMRestorableDeviceCopySerialNumber(device *dev)
-{
-    plist_t serial = device_property(dev, "recovery", "SerialNumber");
-    return cfs_wrap(serial != NULL ? serial : device_property(dev, NULL, "SerialNumber"));
-}
+void *AMRestorableDeviceCopySerialNumber(device *dev) { return cfs_wrap(recovery_property(dev, "SerialNumber")); }
 void *AMRestorableDeviceCopyRecoveryModeDevice(device *dev) { return in_recovery(dev) ? dev : NULL; }
 int32_t AMRestorableDeviceCopyDFUModeDevice(device *dev) { (void)dev; return 0; }
 int32_t AMRestorableDeviceCopyRestoreModeDevice(device *dev) { (void)dev; return 0; }
