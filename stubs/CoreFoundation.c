@@ -105,9 +105,9 @@ __attribute__((constructor)) static void make_booleans(void)
     kCFBooleanFalse = cfs_wrap(plist_new_bool(0));
 }
 
-void **cfs_boolean_slot(int value)
+void **cfs_false_slot(void)
 {
-    return value ? &kCFBooleanTrue : &kCFBooleanFalse;
+    return &kCFBooleanFalse;
 }
 
 static volatile int subscriptions;

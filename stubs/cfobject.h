@@ -30,8 +30,8 @@ cfs_object *cfs_string(const char *text);
 cfs_object *cfs_data(const void *bytes, size_t length);
 /* A newly allocated C string of a CF string object, NULL for anything else. */
 char *cfs_cstring(const void *object);
-/* The address of the pointer variable holding the true (1) or false (0) object. */
-void **cfs_boolean_slot(int value);
+/* The address of the pointer variable holding the false object. */
+void **cfs_false_slot(void);
 /* Counts the live device subscriptions that CFRunLoopRun waits on. */
 void cfs_runloop_hold(int delta);
 

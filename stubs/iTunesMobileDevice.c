@@ -232,7 +232,7 @@ int32_t LoadiTunesMobileDevice(const uint16_t *mobile_device_path, const uint16_
     return utf16_file_exists(mobile_device_path);
 }
 
-void *kCFBooleanFalse(void) { return cfs_boolean_slot(0); }
+void *kCFBooleanFalse(void) { return cfs_false_slot(); }
 
 int AMSInitialize(void)
 {
