@@ -234,7 +234,7 @@ namespace Tests
             Assert.Equal("12345", File.ReadAllText(Path.Combine(outDir, "a.txt")));
             Assert.Equal("678", File.ReadAllText(Path.Combine(outDir, "sub/b.txt")));
             Assert.Equal(new long[] { 8, 8 }, progress.Last());
-            Assert.Equal(8, ZipClass.GetFileTotalLength(zip, null));
+            Assert.Equal(8, ZipClass.GetFileTotalLength(zip));
 
             Assert.Equal(0, ZipClass.UnMakeZipFolder(MakeZip("../evil.txt", "bad", "c.txt", "c"), outDir, null));
             Assert.False(File.Exists(Path.Combine(Folder, "evil.txt")));

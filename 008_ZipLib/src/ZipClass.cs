@@ -136,7 +136,7 @@ namespace ZipLib
         /// Sums the uncompressed sizes declared in the entry headers; entries with an unknown size
         /// contribute -1, so the sum can come out at or below zero. The password opens encrypted entries.
         /// </summary>
-        public static long GetFileTotalLength(string zipPath, string password)
+        public static long GetFileTotalLength(string zipPath, string password = null)
         {
             long sum = 0;
             using (ZipInputStream unzipStream = new ZipInputStream(File.OpenRead(zipPath)))
