@@ -32,7 +32,7 @@ namespace Tests
                     AESManage.IsRgbIVAES = rgbIV;
                     AESManage.AesKey = null;
                     RoundTrip("default key text");
-                    foreach (string key in new[] { "short", new string('k', 32), new string('l', 40) })
+                    foreach (string key in new[] { "short", new string('k', 32), new string('l', 40), "密钥" + new string('m', 38) })
                     {
                         AESManage.SetAESPasswordKey(key);
                         RoundTrip("some text, 中文");

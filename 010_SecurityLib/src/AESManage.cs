@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -37,7 +38,7 @@ namespace SecurityLib
                 return;
             if(passKey.Length > 32)
             {
-                AesKey = UTF8Encoding.UTF8.GetBytes(passKey.Substring(0, 32));
+                AesKey = UTF8Encoding.UTF8.GetBytes(passKey.Substring(0, 32)).Take(32).ToArray();
                 return;
             }
             var srcKeyBytes = UTF8Encoding.UTF8.GetBytes(passKey);
@@ -184,7 +185,7 @@ namespace SecurityLib
             }
             catch (Exception)
             {
-                ret = "";
+                ret = null;
             }
             return returnNull ? ret : (ret ?? string.Empty);
         }
@@ -210,7 +211,7 @@ namespace SecurityLib
             }
             catch (Exception)
             {
-                ret = "";
+                ret = null;
             }
             return returnNull ? ret : (ret ?? string.Empty);
         }

@@ -17,14 +17,16 @@ namespace SecurityLib
         {
             aes_global.Mode = CipherMode.CBC;
             aes_global.Padding = PaddingMode.None;
-            return aes_global.CreateEncryptor().TransformFinalBlock(bsFile, 0, bsFile.Length);
+            using (ICryptoTransform transform = aes_global.CreateEncryptor())
+                return transform.TransformFinalBlock(bsFile, 0, bsFile.Length);
         }
 
         public byte[] DecryptCBC(byte[] bsFile, int leng = 0)//解密字节数组
         {
             aes_global.Mode = CipherMode.CBC;
             aes_global.Padding = PaddingMode.None;
-            return aes_global.CreateDecryptor().TransformFinalBlock(bsFile, 0, bsFile.Length);
+            using (ICryptoTransform transform = aes_global.CreateDecryptor())
+                return transform.TransformFinalBlock(bsFile, 0, bsFile.Length);
         }
     }
 }
