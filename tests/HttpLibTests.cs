@@ -19,6 +19,8 @@ namespace Tests
         private readonly byte[] _content = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
         private readonly List<string> _ranges = new List<string>();
         private bool _cutSecondChunkOnce;
+        private bool _shortSecondChunkOnce;
+        private bool _ignoreRange;
         private readonly string _url;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "download-" + Guid.NewGuid().ToString("N"));
 
@@ -57,6 +59,17 @@ namespace Tests
                     from = long.Parse(bounds[0]);
                     to = Math.Min(long.Parse(bounds[1]), to);
                     response.StatusCode = 206;
+                }
+                if (_ignoreRange)
+                {
+                    from = 0;
+                    to = _content.Length - 1;
+                    response.StatusCode = 200;
+                }
+                if (_shortSecondChunkOnce && from == 1000)
+                {
+                    _shortSecondChunkOnce = false;
+                    to = from + 499;
                 }
                 response.ContentLength64 = to - from + 1;
                 if (_cutSecondChunkOnce && from == 1000)
@@ -118,6 +131,30 @@ namespace Tests
         }
 
         [Fact]
+        public void ChunkShortOfItsRangeAnswersFalseAndTheNextCallResumes()
+        {
+            _shortSecondChunkOnce = true;
+
+            Assert.False(Download("photo.bin", size: _content.Length));
+            Assert.True(Download("photo.bin", size: _content.Length));
+
+            Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo.bin")));
+            Assert.Equal(new[] { "bytes=0-999", "bytes=1000-1999", "bytes=1500-2499" }, _ranges);
+        }
+
+        [Fact]
+        public void ServerIgnoringTheRangeGivesTheWholeFileOnce()
+        {
+            _ignoreRange = true;
+            File.WriteAllBytes(Path.Combine(_folder, DownloadUtil.GetMd5Hash("photo.bin")), _content.Take(1200).ToArray());
+
+            Assert.True(Download("photo.bin", size: _content.Length));
+
+            Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo.bin")));
+            Assert.Equal(new[] { "bytes=1200-2199" }, _ranges);
+        }
+
+        [Fact]
         public void TakenNameGetsTheBracketedName()
         {
             File.WriteAllText(Path.Combine(_folder, "photo.bin"), "older");
@@ -126,6 +163,8 @@ namespace Tests
 
             Assert.Equal("older", File.ReadAllText(Path.Combine(_folder, "photo.bin")));
             Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo(1).bin")));
+            Assert.True(Download("photo.bin"));
+            Assert.Equal(_content, File.ReadAllBytes(Path.Combine(_folder, "photo(2).bin")));
         }
 
         [Fact]

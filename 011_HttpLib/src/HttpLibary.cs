@@ -223,6 +223,13 @@ namespace HttpLib
                         {
                             byte[] readbyte = new byte[1024 * 1024];
                             int iByteSize = 0;
+                            // 200 sends the whole file whatever range was asked: it is written from
+                            // the start and ends the download.
+                            if (resp.ResponseCode == "OK")
+                            {
+                                file.Position = 0;
+                                currentSize = 0;
+                            }
 
                             // The read loop fills the file from the response stream 1 MiB at a
                             // time and checks for cancellation before every write, so a stop takes
@@ -237,12 +244,19 @@ namespace HttpLib
                                 }
                                 //向文件中写入
                                 file.Write(readbyte, 0, iByteSize);
-                                // downloadCount grows by the whole chunk size on every read, not
-                                // by the bytes read, so the speed figure built from it differs
-                                // from currentSize, which counts actual bytes.
-                                downloadCount += bufferSize;
+                                Interlocked.Add(ref downloadCount, iByteSize);
                                 currentSize += iByteSize;
                             }
+                            // A chunk short of its range, or a whole file short of its size, fails
+                            // the download and leaves the temp file for a later call to resume.
+                            if (download.Proceed && currentSize != (resp.ResponseCode == "OK" ? fileSize : startPosition + bufferSize))
+                            {
+                                downloading = false;
+                                download.Proceed = false;
+                                break;
+                            }
+                            if (resp.ResponseCode == "OK")
+                                break;
                         }
                         //文件改变时
                         else if (resp.ResponseCode == "NotModified")
@@ -285,12 +299,11 @@ namespace HttpLib
                     //确保没有重名文件
                     filename = FileLib.FileUtil.CorrectFileName(filename);
                     string newFileNameWithPath = Path.Combine(target, filename);
-                    // If the name is taken, one bracketed variant is tried. If that also exists,
-                    // the move is skipped and the temp file keeps its hashed name.
-                    if (File.Exists(newFileNameWithPath))
+                    // While the name is taken, the next bracketed variant is tried.
+                    while (File.Exists(newFileNameWithPath))
                     {
-                        string newFileName = GetBracketCreateNewName(filename);
-                        newFileNameWithPath = Path.Combine(target, newFileName);
+                        filename = GetBracketCreateNewName(filename);
+                        newFileNameWithPath = Path.Combine(target, filename);
                     }
 
                     if (File.Exists(newFileNameWithPath) == false)
@@ -333,8 +346,7 @@ namespace HttpLib
             }
             // The per-second count is divided by 64 and then by 1024 for the callback, and
             // downloadCount is reset so each tick measures only the last second.
-            cacheCount = downloadCount / 64;
-            downloadCount = 0;
+            cacheCount = Interlocked.Exchange(ref downloadCount, 0) / 64;
             double process = ((double)currentSize / fileSize) * 100;
             ///回调方式
             if (processEvent != null)
@@ -491,10 +503,12 @@ namespace HttpLib
         public long Size(string url)
         {
             HttpWebRequest request = (System.Net.HttpWebRequest)HttpWebRequest.Create(url);
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            response.GetResponseStream();
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            {
+                response.GetResponseStream();
 
-            return response.ContentLength;
+                return response.ContentLength;
+            }
         }
         /// <summary>
         /// 创建一个新的文件名
