@@ -189,11 +189,12 @@ namespace Project.Shell.ViewModel.Window.Activate {
                     SetContent(code, order);
                     // The matching feature row is rebuilt and put back at the same index, so the
                     // list order stays stable.
-                    PFeature feature = Features.FirstOrDefault(p => p.FeatureType == code.FeatureType);
+                    PFeature feature = null;
+                    FunctionInvoke.InvokeByMainThread(() => feature = Features.FirstOrDefault(p => p.FeatureType == code.FeatureType));
                     if(feature != null) {
-                        int index = Features.IndexOf(feature);
                         var con = CreateFeature(order);
                         FunctionInvoke.InvokeByMainThread(() => {
+                            int index = Features.IndexOf(feature);
                             Features.Remove(feature);
                             Features.Insert(index, con);
                         });

@@ -193,9 +193,9 @@ namespace Project.Shell.ViewModel.Window.Activate
             if (source != null)
             {
                 var parent = source.Parent as FrameworkElement;
-                // Walks up the logical tree from the clicked element. Reaching an IPopup parent,
-                // or a root that has a templated parent (content inside a template), keeps the
-                // view open; a root with neither closes it.
+                // Walks up the logical tree from the clicked element. Reaching an IPopup (its
+                // parent or further up), or a root that has a templated parent (content inside a
+                // template), keeps the view open; a root with neither closes it.
                 while (true)
                 {
                     if (parent?.Parent == null)
@@ -206,7 +206,7 @@ namespace Project.Shell.ViewModel.Window.Activate
                         return;
                     }
 
-                    if (parent.Parent is  IPopup)
+                    if (parent is IPopup || parent.Parent is  IPopup)
                         return;
 
                     parent = parent.Parent as FrameworkElement;
@@ -254,12 +254,17 @@ namespace Project.Shell.ViewModel.Window.Activate
             this.SetTip(this.GetResourceStringValue("register_text_waiting"), false);
 
             // In the confirm view the same command binds the checked features instead of verifying
-            // again. OnBind runs without being awaited and clears IsRegisting itself.
+            // again. OnBind runs without being awaited and clears IsRegisting itself; if it fails,
+            // the failure tip shows and IsRegisting is cleared here.
             if (this.isShowConfirmView)
             {
                 UserTracking.SubmitByLastLable(EventCategory.Activate, EventAction.ActivateConfirm);
 
-                this.OnBind();
+                this.OnBind().ContinueWith(t =>
+                {
+                    SetTip(this.GetResourceStringValue("Register_failed_id"), true);
+                    this.IsRegisting = false;
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {
@@ -519,7 +524,7 @@ namespace Project.Shell.ViewModel.Window.Activate
                         ActivationService.Instance.BindUsedFeature(o.FeatureType, this.email, this.orderId, o.OrderId);
                     }
 
-                    var task = ActivationService.Instance.Bind(this.email, this.orderId, orders);
+                    var task = await Task.Run(() => ActivationService.Instance.Bind(this.email, this.orderId, orders));
 
                     // A null reply marks every selected row with the same error, including ones
                     // already bound.
