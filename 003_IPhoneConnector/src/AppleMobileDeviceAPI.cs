@@ -833,9 +833,9 @@ namespace IPhoneConnector
             if (string.IsNullOrEmpty(filePath) || !System.IO.File.Exists(filePath))
                 return null;
             var dataBytes = File.ReadAllBytes(filePath);
-            // The NoCopy variant wraps the managed array in place. dataBytes stays referenced for
-            // the rest of this method, so it lives while the property list is parsed.
-            var ctx = AppleMobileDeviceAPI.CFDataCreateWithBytesNoCopy(IntPtr.Zero, dataBytes, (uint)dataBytes.Length, 0);
+            // CFDataCreate copies the bytes, so the native data never points into the managed
+            // array, which the collector may move once the call returns.
+            var ctx = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, dataBytes, (uint)dataBytes.Length);
             var error = new char[1000];
             var cfProperty = AppleMobileDeviceAPI.CFPropertyListCreateFromXMLData(IntPtr.Zero, ctx, 0, error);
             error = new char[1000];
@@ -863,6 +863,10 @@ namespace IPhoneConnector
                     }
                 }
             }
+            // The data, the property list and the output data were created here: released here.
+            foreach (var cf in new[] { cfData, cfProperty, ctx })
+                if (cf != IntPtr.Zero)
+                    AppleMobileDeviceAPI.CFReleaseEx(cf.ToInt64());
             return buffer;
         }
 

@@ -209,7 +209,7 @@ namespace IPhoneConnector
                     }
                     else
                     {
-                        LogMessager.WriteInfo("ReadXMLReply method return null.");
+                        LogMessager.WriteInfo("ReadXMLReply method return no dictionary.");
                     }
                     return false;
                 }

@@ -103,12 +103,18 @@ namespace IPhoneConnector
         public void InitDeviceConnect()
         {
             // Connected is raised only when the connection succeeds. IsConnecting is cleared on
-            // both outcomes.
-            if (ConnectToDevice() && Connected != null)
+            // both outcomes, and when the connect throws.
+            try
             {
-                Connected(this, null);
+                if (ConnectToDevice() && Connected != null)
+                {
+                    Connected(this, null);
+                }
             }
-            IsConnecting = false;
+            finally
+            {
+                IsConnecting = false;
+            }
         }
 
         /// <summary>
@@ -122,12 +128,14 @@ namespace IPhoneConnector
             {
                 ret = AppleMobileDeviceAPI.AMDeviceStartSession(DeviceHandle);
                 #region 检查是否"是信任的电脑"
-                // When the session fails with this code, the method disconnects and calls itself
-                // again. It keeps retrying for as long as the device keeps returning that code.
+                // When the session fails with this code, the method disconnects, connects again
+                // and retries the session once, as AMDeviceStartSession does.
                 if (ret == -402653155)
                 {
                     AppleMobileDeviceAPI.AMDeviceDisconnect(DeviceHandle);
-                    return CheckDeviceBackupIsEncrypted();
+                    ret = AppleMobileDeviceAPI.AMDeviceConnect(DeviceHandle);
+                    if (ret == AppleMobileDeviceConstantV9.kAMDSuccess)
+                        ret = AppleMobileDeviceAPI.AMDeviceStartSession(DeviceHandle);
                 }
                 #endregion
 
@@ -460,9 +468,8 @@ namespace IPhoneConnector
                 "com.apple.disk_usage", "TotalDiskCapacity");
             FillDictionary("TotalDiskCapacity", diskRong);
 
-            // Unlike the other values, ProductType is not null-checked before Replace, so this
-            // line expects the device to return it.
-            string productType = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "ProductType").Replace("\0", "");
+            // A device that returns no ProductType (it went away during the reads) gives null.
+            string productType = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "ProductType")?.Replace("\0", "");
             FillDictionary("ProductType", productType);
             string storefront = AppleMobileDeviceAPI.AMDeviceCopyValueStr(DeviceHandle,
                 "com.apple.mobile.iTunes.store", "Storefront");
@@ -1374,6 +1381,8 @@ namespace IPhoneConnector
             LogMessager.WriteDebug(string.Format("AMDeviceStartSecureService AFCConnectionOpen: {0}", result));
             if (result != 0)
             {
+                result = DeviceStopSession();
+                result = DeviceDisconnect();
                 return false;
             }
 
@@ -1381,8 +1390,8 @@ namespace IPhoneConnector
             // The result of setting the context afterwards is not checked.
             secureContext = (int)AppleMobileDeviceAPI.AMDServiceConnectionGetSecureIOContextEx(soketid);
 
-            // This failure path closes the session and the connection. The earlier
-            // AFCConnectionOpen failure returns false without closing them.
+            // This failure path, like the AFCConnectionOpen failure above, closes the session and
+            // the connection.
             if (secureContext < 0)
             {
                 result = DeviceStopSession();
@@ -1409,7 +1418,7 @@ namespace IPhoneConnector
                 {
                     throw new MobileDriverVersionTooLowException();
                 }
-                return ret;
+                return ConnectResult;
             }
 
             // Standard access uses com.apple.afc, and RootIfAvailable uses com.apple.afc2. With
@@ -1485,9 +1494,11 @@ namespace IPhoneConnector
                     if (number == 0)
                     {
                         long asc_deskpho_id = 0;
-                        // The AFC service connection started here is not kept, because the local
-                        // id is dropped. The call only checks whether AFC can be started again.
+                        // The AFC service connection started here is not kept: it is invalidated
+                        // and released at once. The call only checks whether AFC can be started again.
                         this.StartSecureAFCService(ref asc_deskpho_id);
+                        if (asc_deskpho_id > 0 && AppleMobileDeviceAPI.AMDServiceConnectionInvalidateEx(asc_deskpho_id) == 0)
+                            AppleMobileDeviceAPI.CFReleaseEx(asc_deskpho_id);
                     }
                 }
                 System.Threading.Thread.Sleep(2000);
@@ -1548,9 +1559,9 @@ namespace IPhoneConnector
                 return false;
             }
 
-            // The sink is stored in the field so the delegate stays reachable from managed code
-            // for as long as native code may call it.
-            DeviceHandleEventSink = new DeviceEventSink(DeviceNotification2);
+            // The notification proxy stores the sink in the field so the delegate stays reachable
+            // from managed code for as long as native code may call it.
+            OpenNotificationProxy();
             // ret still holds the result of AFCConnectionSetSecureContext, which was already
             // checked to be 0, so this always takes the success branch.
             if (ret != 0)
@@ -1605,9 +1616,8 @@ namespace IPhoneConnector
             {
                 if (AMDeviceStartSession() == 0)
                 {
-                    // ToString is called on the returned string, so a null value from the device
-                    // throws here. Otherwise "" means the connection or session failed.
-                    retStr = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "UniqueDeviceID").ToString();
+                    // A null value from the device gives "", as a failed connection or session does.
+                    retStr = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "UniqueDeviceID") ?? "";
                 }
             }
             return retStr;

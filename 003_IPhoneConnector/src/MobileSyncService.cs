@@ -186,6 +186,7 @@ namespace IPhoneConnector
                             if (this.socket_fd != 0)
                             { 
                                 AppleMobileDeviceAPI.CFReleaseEx(this.socket_fd);
+                                this.socket_fd = 0;
                             }
                         }
                     }
@@ -476,8 +477,8 @@ namespace IPhoneConnector
             {
                 return sendResult;
             }
-            // Only a negative connection stops the send here; zero passes on to SendMessage.
-            if (!_iphone.IsConnected || socket_fd < 0)
+            // A connection of zero or below (never started, or stopped) stops the send here.
+            if (!_iphone.IsConnected || socket_fd <= 0)
             {
                 return sendResult;
             }
@@ -541,8 +542,7 @@ namespace IPhoneConnector
                 }
 
                 // A short read keeps what arrived and asks again for the remainder until the total
-                // is reached or a receive returns zero or less; what was collected is then
-                // returned, which may be fewer bytes than the prefix said.
+                // is reached; a receive of zero or less before then gives null.
                 if (everyCount != replyLen)
                 {
                     List<byte> bsAll = new List<byte>();
@@ -574,6 +574,8 @@ namespace IPhoneConnector
                         everyCount = ReceiveMessage(socket_fd, bytesData, replyLen);
                     }
                     while (everyCount > 0);
+                    if (everyCount <= 0)
+                        return null;
 
                     bytesData = bsAll.ToArray();
                     bsAll.Clear();

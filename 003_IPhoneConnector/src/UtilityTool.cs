@@ -82,8 +82,7 @@ namespace IPhoneConnector
                     }
 
                     // Keeps reading into fresh buffers until realCount reaches the advertised
-                    // length or a receive returns zero or less; a partial result may then be
-                    // returned.
+                    // length; a receive of zero or less before then gives null.
                     if (everyCount != receiveLen)
                     {
                         List<byte> byteList = new List<byte>();
@@ -121,7 +120,7 @@ namespace IPhoneConnector
                             everyCount = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(socketEx, receiveByte, receiveByte.Length);
 
                             if (everyCount <= 0)
-                                break;
+                                return null;
 
                             realCount += everyCount;
                         }
