@@ -195,6 +195,9 @@ namespace RestoreIPSW
                         aArray[i] = 32;//出现空格说明读取不正确
                 }
             }
+            // The XML data was created here: released once its bytes are copied.
+            if (pbuffer != IntPtr.Zero)
+                AppleMobileDeviceAPI.CFReleaseEx(pbuffer.ToInt64());
             if (aArray == null || aArray.Length == 0)
                 return null;
             object oDict = null;
@@ -238,6 +241,9 @@ namespace RestoreIPSW
                         aArray[i] = 32;//出现空格说明读取不正确
                 }
             }
+            // The XML data was created here: released once its bytes are copied.
+            if (pbuffer != IntPtr.Zero)
+                AppleMobileDeviceAPI.CFReleaseEx(pbuffer.ToInt64());
             if (aArray == null || aArray.Length == 0)
                 return null;
             object oDict = null;
@@ -314,12 +320,13 @@ namespace RestoreIPSW
             // The delegate is kept in a static field so the garbage collector does not reclaim it
             // while native code may still call it.
             _amRestoreCallBack = new AMRestoreCallBack(AMRestoreCallBackHandler);
-            // The native result is only written to the console; this method returns 0 whenever the
-            // path is non-empty, and success or failure reaches the caller only through
-            // RestoreIPSWProgressEvent.
+            // The native result is returned: 0 when the restore started, whose success or failure
+            // then reaches the caller through RestoreIPSWProgressEvent. The copied options are
+            // released; the strings are constant ones.
             int resultValue = AppleMobileDeviceAPI.AMRestorableDeviceRestore(device, opts, _amRestoreCallBack, null);
             Console.WriteLine("Device restore ipsw result:" + resultValue);
-            return 0;
+            AppleMobileDeviceAPI.CFReleaseEx((long)opts);
+            return resultValue;
         }
 
         private static AMRestoreCallBack _amRestoreCallBack = null;
@@ -343,10 +350,10 @@ namespace RestoreIPSW
                     // is 1 or less, Error.
                     string operationEraseUpdate = operationList.Find(o => { return o == "18:100"; });
                     bool isComplete = false;
-                    // The attempt counts as finished only when the last recorded
-                    // "Operation:Progress" entry contains one of these substrings; the match is on
-                    // substrings, so "129:50" also passes the "29" check.
-                    if (lastOperation.Contains("29") || lastOperation.Contains("51") || lastOperation.Contains("25") || lastOperation.Contains("209"))
+                    // The attempt counts as finished only when the operation of the last recorded
+                    // "Operation:Progress" entry is one of these.
+                    string lastOperationCode = lastOperation.Split(':')[0];
+                    if (lastOperationCode == "29" || lastOperationCode == "51" || lastOperationCode == "25" || lastOperationCode == "209")
                     {
                         isComplete = true;
                     }
@@ -373,6 +380,7 @@ namespace RestoreIPSW
                     else if (restoreCallBackCount > 1)
                     {
                         LogMessager.WriteInfo("Restore failed:" + lastOperation);
+                        operationList.Clear();
                         RestoreIPSWProgressEvent?.Invoke("Error", "-1", "-1");
                     }
                 }
