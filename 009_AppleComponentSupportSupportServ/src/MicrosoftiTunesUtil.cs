@@ -365,7 +365,7 @@ namespace AppleComponentSupport.SupportService
                         StartCopyDir(Path.Combine(_iTunesPath, "AMDS32"), _appleDriverDirPath);
 
                         //3. Copy Others.
-                        StartCopyDir(Path.Combine(_iTunesPath, "CFNetwork.resources"), Path.Combine(_appleDriverDirPath, "CFNetwork.resource"));
+                        StartCopyDir(Path.Combine(_iTunesPath, "CFNetwork.resources"), Path.Combine(_appleDriverDirPath, "CFNetwork.resources"));
                         StartCopyDir(Path.Combine(_iTunesPath, "CoreFoundation.resources"), Path.Combine(_appleDriverDirPath, "CoreFoundation.resources"));
                         StartCopyDir(Path.Combine(_iTunesPath, "Foundation.resources"), Path.Combine(_appleDriverDirPath, "Foundation.resources"));
 
