@@ -166,7 +166,8 @@ namespace ZipLib
             isSkip = false;
             if (!File.Exists(zipPath))
             {
-                File.Delete(UnZipDir);
+                if (File.Exists(UnZipDir))
+                    File.Delete(UnZipDir);
                 return 1;
             }
 
@@ -189,15 +190,16 @@ namespace ZipLib
                 s.Password = password;
             ZipEntry theEntry = null;
            
-            // A failure reading the first header (for example a wrong password or a damaged file)
-            // ends the loop at once and the method still returns 0.
+            // A failure reading the first header (for example a damaged file) extracts nothing
+            // and returns 1.
             try
             {
                 theEntry = s.GetNextEntry();
             }
             catch
             {
-                theEntry = null;
+                s.Close();
+                return 1;
             }
 
             long currentSize = 0;
@@ -287,8 +289,8 @@ namespace ZipLib
                 }
             }
             s.Close();
-            // 1 means the extraction was cancelled part way; files already written are left in
-            // place.
+            // 1 means the extraction was cancelled part way (or, above, the archive is missing or
+            // unreadable); files already written are left in place.
             if (isSkip)
                 return 1;
             else
@@ -398,7 +400,10 @@ namespace ZipLib
                         }
                         catch
                         {
+                            // A read error (a wrong password, a damaged entry) leaves a cut file:
+                            // no path is returned for it.
                             size = 0;
+                            extractedPath = "";
                         }
                         if (size > 0)
                         {
@@ -423,8 +428,8 @@ namespace ZipLib
                 }
             }
             s.Close();
-            // Empty when the archive is missing, no entry matches or the target could not be
-            // prepared.
+            // Empty when the archive is missing, no entry matches, the target could not be
+            // prepared or the entry could not be read.
             return extractedPath;
         }
 
