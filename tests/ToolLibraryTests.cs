@@ -113,6 +113,18 @@ namespace Tests
 
             Assert.Equal(0, FileUtil.TryCopyFile(Path.Combine(Folder, "missing.txt"), target));
             Assert.False(File.Exists(target));
+
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Folder;
+            try
+            {
+                Assert.Equal(0, FileUtil.TryCopyFile(source, "bare.txt"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(Folder, "bare.txt")));
         }
 
         [Fact]
@@ -240,6 +252,10 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(Folder, "evil.txt")));
             Assert.True(File.Exists(Path.Combine(outDir, "c.txt")));
             Assert.Equal(1, ZipClass.UnMakeZipFolder(Path.Combine(Folder, "none.zip"), Path.Combine(Folder, "none"), null));
+            Assert.Equal(1, ZipClass.UnMakeZipFolder(Path.Combine(Folder, "none.zip"), outDir, null));
+            Assert.True(Directory.Exists(outDir));
+            string damaged = Write("damaged.zip", "PK\u0003\u0004 not a zip header at all");
+            Assert.Equal(1, ZipClass.UnMakeZipFolder(damaged, Path.Combine(Folder, "damaged"), null));
         }
 
         [Fact]

@@ -192,7 +192,8 @@ namespace FileLib
                     File.Delete(targetPath);
                 }
                 string targetDir = Path.GetDirectoryName(targetPath);
-                if (!Directory.Exists(targetDir))
+                // A bare file name has no folder part: it is copied into the current folder.
+                if (!string.IsNullOrEmpty(targetDir) && !Directory.Exists(targetDir))
                 {
                     Directory.CreateDirectory(targetDir);
                 }
@@ -304,10 +305,12 @@ namespace FileLib
             legalizeName = sb.ToString();
             if (!string.IsNullOrEmpty(legalizeName))
             {
-                // Only these six spellings of AUX are removed, and each one is removed anywhere in
-                // the name, not only when it is the whole name.
+                // All eight spellings of AUX are removed, and each one is removed anywhere in the
+                // name, not only when it is the whole name.
                 legalizeName = legalizeName.Replace("AUX", "");
                 legalizeName = legalizeName.Replace("AUx", "");
+                legalizeName = legalizeName.Replace("Aux", "");
+                legalizeName = legalizeName.Replace("auX", "");
                 legalizeName = legalizeName.Replace("AuX", "");
                 legalizeName = legalizeName.Replace("aUX", "");
                 legalizeName = legalizeName.Replace("aUx", "");
@@ -345,7 +348,7 @@ namespace FileLib
                 if (!string.IsNullOrEmpty(targetPath))
                 {
                     //如果字符串个数大于目标路径的字符总数，则把目标路的字段长度减去
-                    if (maxCharsDir > targetPath.Length)
+                    if (maxCharsDir - targetPath.Length > 2)
                     {
                         // The budget is 248 for folders and 260 for files, less the target path
                         // length; a target of 200 chars leaves 48 for a folder name, which is cut
@@ -354,8 +357,8 @@ namespace FileLib
                     }
                     else
                     {
-                        // When the target path is already at or over the budget, the name still
-                        // gets 10 chars, which are then cut to 8.
+                        // When the target path leaves 2 chars or fewer of the budget, the name
+                        // still gets 10 chars, which are then cut to 8.
                         maxCharsDir = 10;
                     }
                 }
@@ -371,7 +374,7 @@ namespace FileLib
             int maxCharsFile = 260;
             if (!string.IsNullOrEmpty(targetPath))
             {
-                if (maxCharsFile > targetPath.Length)
+                if (maxCharsFile - targetPath.Length > 2)
                 {
                     maxCharsFile -= targetPath.Length;
                 }
