@@ -165,6 +165,7 @@ namespace PathConfig
             if (SHGetKnownFolderPath(new Guid(downloadFolderGuid), 0x00004000, new IntPtr(0), out path) >= 0)
             {
                 tempfolderPath = Marshal.PtrToStringUni(path);
+                Marshal.FreeCoTaskMem(path);
             }
             else
             {
