@@ -225,7 +225,8 @@ namespace HttpLib
                             int iByteSize = 0;
                             // 200 sends the whole file whatever range was asked: it is written from
                             // the start and ends the download.
-                            if (resp.ResponseCode == "OK")
+                            bool wholeFile = resp.ResponseCode == "OK";
+                            if (wholeFile)
                             {
                                 file.Position = 0;
                                 currentSize = 0;
@@ -249,13 +250,13 @@ namespace HttpLib
                             }
                             // A chunk short of its range, or a whole file short of its size, fails
                             // the download and leaves the temp file for a later call to resume.
-                            if (download.Proceed && currentSize != (resp.ResponseCode == "OK" ? fileSize : startPosition + bufferSize))
+                            if (download.Proceed && currentSize != (wholeFile ? fileSize : startPosition + bufferSize))
                             {
                                 downloading = false;
                                 download.Proceed = false;
                                 break;
                             }
-                            if (resp.ResponseCode == "OK")
+                            if (wholeFile)
                                 break;
                         }
                         //文件改变时
