@@ -1,6 +1,6 @@
 /*
  * Stand-in for Apple's CoreFoundation (shared part): the object layout that the C# code of
- * 003_IPhoneConnector and 013_RestoreIPSW reads. Every object pointer handed to C# holds, at
+ * IPhoneConnector and RestoreIPSW reads. Every object pointer handed to C# holds, at
  * byte 16, the length of its text form (at most 255) and, from byte 17, that text,
  * NUL-terminated; bytes 0..15 are this stand-in's own (a type tag and the value it wraps).
  * Values are libplist nodes, so property lists are read and written by libplist.
