@@ -246,10 +246,10 @@ namespace IPhoneConnector
         }
 
         [DllImport("iTunesMobileDevice.dll", EntryPoint = "AMRestorableDeviceCopySerialNumber", CallingConvention = CallingConvention.Cdecl)]
-        public extern static Int64 AMRestorableDeviceCopySerialNumber64(IntPtr a1);
+        public extern static Int64 AMRestorableDeviceCopySerialNumber64(IntPtr device);
         [DllImport("iTunesMobileDevice.dll", EntryPoint = "AMRestorableDeviceCopySerialNumber", CallingConvention = CallingConvention.Cdecl)]
-        public extern static Int32 AMRestorableDeviceCopySerialNumber32(IntPtr a1);
-        public static String GetAMRestorableDeviceCopySerialNumber(IntPtr a1)
+        public extern static Int32 AMRestorableDeviceCopySerialNumber32(IntPtr device);
+        public static String GetAMRestorableDeviceCopySerialNumber(IntPtr device)
         {
             String rev = "";
             if (!Environment.Is64BitProcess)
@@ -258,17 +258,17 @@ namespace IPhoneConnector
                 // pointer in a 32-bit process and 17 bytes past it in a 64-bit process, the same
                 // offsets CFStringRefToString uses. For example, a returned value of 0x1000 in a
                 // 64-bit process is read from 0x1011.
-                rev = Marshal.PtrToStringAnsi(new IntPtr(AMRestorableDeviceCopySerialNumber32(a1)+9));
+                rev = Marshal.PtrToStringAnsi(new IntPtr(AMRestorableDeviceCopySerialNumber32(device)+9));
             }
             else
             {
-                rev = Marshal.PtrToStringAnsi(new IntPtr(AMRestorableDeviceCopySerialNumber64(a1)+17));
+                rev = Marshal.PtrToStringAnsi(new IntPtr(AMRestorableDeviceCopySerialNumber64(device)+17));
             }
             return rev;
         }
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-        public unsafe static extern void* AMRestorableDeviceCopyProductString(IntPtr a1);
+        public unsafe static extern void* AMRestorableDeviceCopyProductString(IntPtr device);
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 AMDServiceConnectionGetSecureIOContext(Int32 socketid);
 
@@ -329,7 +329,7 @@ namespace IPhoneConnector
         public extern static IntPtr AMDeviceCopyValue(IntPtr device, IntPtr servicecfstr, IntPtr cfstring);
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-        public extern static int AMDeviceLookupApplications(IntPtr device, IntPtr dictionary, ref IntPtr dictionary1);
+        public extern static int AMDeviceLookupApplications(IntPtr device, IntPtr options, ref IntPtr applications);
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
         public extern static int AFCFileRefOpen(IntPtr conn, byte[] path, int mode, int unknown, out Int64 handle, int timeout);
@@ -495,10 +495,10 @@ namespace IPhoneConnector
         public unsafe static extern void* kCFBooleanFalse();
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern Int64 AMRestorableDeviceGetBoardID(IntPtr a1);
+        public static extern Int64 AMRestorableDeviceGetBoardID(IntPtr device);
 
         [DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern Int64 AMRestorableDeviceGetChipID(IntPtr a1);
+        public static extern Int64 AMRestorableDeviceGetChipID(IntPtr device);
 
         #region private Extend methods
 
@@ -518,7 +518,7 @@ namespace IPhoneConnector
         public extern static IntPtr CFPropertyListCreateWithData(IntPtr allocator, IntPtr cfdata, Int32 flags, IntPtr listformat, char[] buffer);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
-        public extern static IntPtr CFPropertyListCreateData(IntPtr allocator, IntPtr cfdata, Int32 fomrat, Int32 flags, char[] buffer);
+        public extern static IntPtr CFPropertyListCreateData(IntPtr allocator, IntPtr cfdata, Int32 format, Int32 flags, char[] buffer);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
         public extern static int CFStringGetLength(System.IntPtr cfstring);
@@ -527,16 +527,16 @@ namespace IPhoneConnector
         public extern static char CFStringGetCharacterAtIndex(System.IntPtr cfstring, int pos);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
-        public extern static IntPtr CFDictionaryCreate(IntPtr dc, ref IntPtr key, ref IntPtr val, int num, IntPtr dc1, IntPtr dc2);
+        public extern static IntPtr CFDictionaryCreate(IntPtr allocator, ref IntPtr key, ref IntPtr val, int num, IntPtr keyCallBacks, IntPtr valueCallBacks);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
         public extern static IntPtr CFArrayCreate(IntPtr allocator, IntPtr[] keys, int numValues, IntPtr callbacks);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
-        public extern static IntPtr CFPropertyListCreateXMLData(IntPtr cxl, IntPtr dic);
+        public extern static IntPtr CFPropertyListCreateXMLData(IntPtr allocator, IntPtr propertyList);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
-        public extern static IntPtr CFPropertyListCreateFromXMLData(IntPtr cxl, IntPtr dic, int flag, char[] error);
+        public extern static IntPtr CFPropertyListCreateFromXMLData(IntPtr allocator, IntPtr xmlData, int flag, char[] error);
 
         [DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
         public extern static int CFDataGetLength(System.IntPtr data);
@@ -697,10 +697,10 @@ namespace IPhoneConnector
             {
                 if (ptrkey != IntPtr.Zero)
                 {
-                    IntPtr IPut = AppleMobileDeviceAPI.AMDeviceCopyValue_Int(device, 0u, ptrkey);
-                    if (IPut != IntPtr.Zero)
+                    IntPtr uniqueChipId = AppleMobileDeviceAPI.AMDeviceCopyValue_Int(device, 0u, ptrkey);
+                    if (uniqueChipId != IntPtr.Zero)
                     {
-                        AppleMobileDeviceAPI.CFNumberGetValue(IPut, CFNumberType.kCFNumberLongLongType, ref ecid);
+                        AppleMobileDeviceAPI.CFNumberGetValue(uniqueChipId, CFNumberType.kCFNumberLongLongType, ref ecid);
                     }else
                         throw new Exception("UniqueChipID result is IntPtr.Zero");
                 }
@@ -756,7 +756,7 @@ namespace IPhoneConnector
                 }
                 else
                 {
-                    str = (System.String)System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(stringRef.ToInt64() + 9));
+                    str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(stringRef.ToInt64() + 9));
                 }
             }
             catch (Exception)
@@ -835,9 +835,9 @@ namespace IPhoneConnector
             var dataBytes = File.ReadAllBytes(filePath);
             // CFDataCreate copies the bytes, so the native data never points into the managed
             // array, which the collector may move once the call returns.
-            var ctx = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, dataBytes, (uint)dataBytes.Length);
+            var xmlData = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, dataBytes, (uint)dataBytes.Length);
             var error = new char[1000];
-            var cfProperty = AppleMobileDeviceAPI.CFPropertyListCreateFromXMLData(IntPtr.Zero, ctx, 0, error);
+            var cfProperty = AppleMobileDeviceAPI.CFPropertyListCreateFromXMLData(IntPtr.Zero, xmlData, 0, error);
             error = new char[1000];
             // The value 200 is passed as the output format for the property list data. If parsing
             // fails, cfProperty is zero and cfData is expected to be zero, in which case null is
@@ -849,22 +849,22 @@ namespace IPhoneConnector
                 var length = AppleMobileDeviceAPI.CFDataGetLength(cfData);
                 if (length > 0)
                 {
-                    var cfDataByePtr = AppleMobileDeviceAPI.CFDataGetBytePtr(cfData);
+                    var cfDataBytePtr = AppleMobileDeviceAPI.CFDataGetBytePtr(cfData);
                     // The bytes are copied one at a time into a managed array. An empty result or
                     // a zero data pointer leaves buffer null or all zero respectively.
                     buffer = new byte[length];
-                    if (cfDataByePtr != IntPtr.Zero)
+                    if (cfDataBytePtr != IntPtr.Zero)
                     {
                         for (int i = 0; i < length; ++i)
                         {
-                            var by = Marshal.ReadByte(cfDataByePtr, i);
+                            var by = Marshal.ReadByte(cfDataBytePtr, i);
                             buffer[i] = by;
                         }
                     }
                 }
             }
             // The data, the property list and the output data were created here: released here.
-            foreach (var cf in new[] { cfData, cfProperty, ctx })
+            foreach (var cf in new[] { cfData, cfProperty, xmlData })
                 if (cf != IntPtr.Zero)
                     AppleMobileDeviceAPI.CFReleaseEx(cf.ToInt64());
             return buffer;
@@ -946,7 +946,7 @@ namespace IPhoneConnector
                     }
                     else if (valueLength > 0)
                     {
-                        str = (System.String)System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(ptr.ToInt64() + 9), valueLength);
+                        str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(ptr.ToInt64() + 9), valueLength);
                     }
                     else
                     {
@@ -987,7 +987,7 @@ namespace IPhoneConnector
                     }
                     else if (valueLength > 0)
                     {
-                        str = (System.String)System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(ptr.ToInt64() + 17), valueLength);
+                        str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new System.IntPtr(ptr.ToInt64() + 17), valueLength);
                     }
                     else
                     {
@@ -1099,8 +1099,8 @@ namespace IPhoneConnector
             IntPtr rev = IntPtr.Zero;
             try
             {
-                IntPtr ok = AppleMobileDeviceAPI.StringToCFString(service);
-                rev = AppleMobileDeviceAPI.AMDeviceCopyValue(device, ok, IntPtr.Zero);
+                IntPtr domain = AppleMobileDeviceAPI.StringToCFString(service);
+                rev = AppleMobileDeviceAPI.AMDeviceCopyValue(device, domain, IntPtr.Zero);
             }
             catch (Exception e)
             {

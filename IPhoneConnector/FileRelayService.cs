@@ -139,11 +139,11 @@ namespace IPhoneConnector
 
             this.Used = true;
 
-            Dictionary<string, object> FileType = new Dictionary<string, object>();
+            Dictionary<string, object> request = new Dictionary<string, object>();
             // The request plist is a dictionary whose "Sources" key maps to the list of requested
             // names.
-            FileType.Add("Sources", set);
-            string xmlReques = PListReadWrite.writeXml(FileType);
+            request.Add("Sources", set);
+            string xmlReques = PListReadWrite.writeXml(request);
 
             bool sendStatus = this.SendXMLReques(xmlReques);
             if (sendStatus)
@@ -190,12 +190,12 @@ namespace IPhoneConnector
                                     // Data arrives raw after the plist reply and is read until the
                                     // connection returns 0 or a negative value, which ends the
                                     // file.
-                                    int reillReply = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, dataArray, (uint)fetchLimit);
-                                    if (reillReply <= 0)
+                                    int receivedLength = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, dataArray, fetchLimit);
+                                    if (receivedLength <= 0)
                                     {
                                         break;
                                     }
-                                    writeFile.Write(dataArray, 0, reillReply);
+                                    writeFile.Write(dataArray, 0, receivedLength);
                                 }
                                 return true;
                             }
@@ -234,15 +234,15 @@ namespace IPhoneConnector
                 int iLen = cmdBuffer.Length;
                 // Frame header: the UTF-8 byte count as a 4-byte big-endian integer, e.g. 300
                 // bytes is sent as 00 00 01 2C.
-                byte[] bytesToSend = BitConverter.GetBytes((int)iLen);
+                byte[] bytesToSend = BitConverter.GetBytes(iLen);
                 // BitConverter gives host order; reversing here assumes a little-endian host.
                 bytesToSend = BigEndianBitConverter.ReverseBytes(bytesToSend, 0, 4);
                 // The header and body are sent as two writes, and each must report its full length
                 // or the call fails.
-                if ((int)AppleMobileDeviceAPI.AMDServiceConnectionSendEx(this.socket_fd, bytesToSend, (uint)(4)) == 4)
+                if (AppleMobileDeviceAPI.AMDServiceConnectionSendEx(this.socket_fd, bytesToSend, 4) == 4)
                 {
                     //Send instruction
-                    if ((int)AppleMobileDeviceAPI.AMDServiceConnectionSendEx(this.socket_fd, cmdBuffer, (uint)cmdBuffer.Length) == iLen)
+                    if (AppleMobileDeviceAPI.AMDServiceConnectionSendEx(this.socket_fd, cmdBuffer, cmdBuffer.Length) == iLen)
                     {
                         returnResult = true;
                     }
@@ -272,7 +272,7 @@ namespace IPhoneConnector
                 byte[] sockBuff = new byte[4];
                 // The reply starts with a 4-byte big-endian length; anything shorter than 4 bytes
                 // gives null.
-                if ((int)AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, sockBuff, 4) != 4)
+                if (AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, sockBuff, 4) != 4)
                 {
                     return xmlReplyArray;
                 }
@@ -280,7 +280,7 @@ namespace IPhoneConnector
                 // ReByte reverses the header into host order on a little-endian host, e.g. 00 00
                 // 01 2C becomes 300.
                 int xmllength = BitConverter.ToInt32(ReByte(sockBuff), 0);
-                int reillReply = 0;
+                int receivedLength = 0;
                 // A length of zero or less returns null without reading a body.
                 if (xmllength > 0)
                 {
@@ -291,7 +291,7 @@ namespace IPhoneConnector
                         // The allocation uses the device-supplied length, so a huge or bad value
                         // that throws is caught and treated as failure.
                         readBuff = new byte[xmllength];
-                        reillReply = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, readBuff, xmllength);
+                        receivedLength = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, readBuff, xmllength);
                     }
                     catch
                     {
@@ -301,7 +301,7 @@ namespace IPhoneConnector
                     {
                         return null;
                     }
-                    if (reillReply == xmllength)
+                    if (receivedLength == xmllength)
                     {
                         xmlReplyArray = readBuff;
                     }
@@ -313,15 +313,15 @@ namespace IPhoneConnector
                         {
                             // A zero or negative receive before the body is complete drops the
                             // partial reply.
-                            if (reillReply <= 0)
+                            if (receivedLength <= 0)
                             {
                                 return null;
                             }
-                            for (int i = 0; i < reillReply; i++)
+                            for (int i = 0; i < receivedLength; i++)
                             {
                                 replyList.Add(readBuff[i]);
                             }
-                            if (reillReply == xmllength)
+                            if (receivedLength == xmllength)
                             {
                                 break;
                             }
@@ -329,9 +329,9 @@ namespace IPhoneConnector
                             {
                                 // e.g. for 300 expected and 120 received, the next read asks for
                                 // 180.
-                                xmllength = xmllength - reillReply;
+                                xmllength = xmllength - receivedLength;
                                 readBuff = new byte[xmllength];
-                                reillReply = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, readBuff, xmllength);
+                                receivedLength = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(this.socket_fd, readBuff, xmllength);
                             }
                         }
                         xmlReplyArray = replyList.ToArray();
@@ -351,17 +351,17 @@ namespace IPhoneConnector
         {
             // The result has the same length as the input, reversed; an empty input gives an empty
             // array.
-            byte[] fullByteCount = new byte[SourceByte.Length];
+            byte[] reversedBytes = new byte[SourceByte.Length];
             if (SourceByte != null && SourceByte.Length != 0)
             {
                 int k = SourceByte.Length - 1;
                 for (int i = 0; i < SourceByte.Length; i++)
                 {
-                    fullByteCount[i] = SourceByte[k];
+                    reversedBytes[i] = SourceByte[k];
                     k = k - 1;
                 }
             }
-            return fullByteCount;
+            return reversedBytes;
         }
     }
 }

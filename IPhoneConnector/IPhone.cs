@@ -398,11 +398,11 @@ namespace IPhoneConnector
         {
             if (DeviceHandle != IntPtr.Zero)
             {
-                string currentRong = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
+                string batteryCapacity = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
                     "com.apple.mobile.battery", "BatteryCurrentCapacity");
                 // This refreshes only the battery value in _dic. It does not check whether a
                 // session is open.
-                FillDictionary("BatteryCurrentCapacity", currentRong);
+                FillDictionary("BatteryCurrentCapacity", batteryCapacity);
             }
         }
 
@@ -456,17 +456,17 @@ namespace IPhoneConnector
             _firmwareVersion = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "FirmwareVersion");
             _productVersion = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "ProductVersion");
 
-            string currentRong = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
+            string batteryCapacity = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
                 "com.apple.mobile.battery", "BatteryCurrentCapacity");
-            FillDictionary("BatteryCurrentCapacity", currentRong);
+            FillDictionary("BatteryCurrentCapacity", batteryCapacity);
 
-            string totalRong = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
+            string totalDataAvailable = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
                 "com.apple.disk_usage", "TotalDataAvailable");
-            FillDictionary("TotalDataAvailable", totalRong);
+            FillDictionary("TotalDataAvailable", totalDataAvailable);
 
-            string diskRong = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
+            string totalDiskCapacity = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle,
                 "com.apple.disk_usage", "TotalDiskCapacity");
-            FillDictionary("TotalDiskCapacity", diskRong);
+            FillDictionary("TotalDiskCapacity", totalDiskCapacity);
 
             // A device that returns no ProductType (it went away during the reads) gives null.
             string productType = AppleMobileDeviceAPI.AMDeviceCopyValue(DeviceHandle, 0, "ProductType")?.Replace("\0", "");
@@ -853,7 +853,7 @@ namespace IPhoneConnector
                         // The status is treated as numeric by inspecting each character in turn. A
                         // numeric value is converted to int, and any non-zero value means Find My
                         // is enabled.
-                        bool IsNumed = false;
+                        bool isNumeric = false;
                         char[] vals = findMyStatus.ToCharArray();
                         if (vals != null && vals.Count() > 0)
                         {
@@ -861,15 +861,15 @@ namespace IPhoneConnector
                             {
                                 if (Char.IsNumber(i))
                                 {
-                                    IsNumed = true;
+                                    isNumeric = true;
                                 }
                                 else
                                 {
-                                    IsNumed = false;
+                                    isNumeric = false;
                                 }
                             }
                         }
-                        if (IsNumed)
+                        if (isNumeric)
                         {
                             if (Convert.ToBoolean(Convert.ToInt32(findMyStatus)))
                             {
@@ -895,8 +895,8 @@ namespace IPhoneConnector
             {
                 if (AMDeviceStartSession() == 0)
                 {
-                    IntPtr itunestesting = AppleMobileDeviceAPI.getiTunesSetting(DeviceHandle, "com.apple.iTunes");
-                    IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, itunestesting);
+                    IntPtr iTunesSettings = AppleMobileDeviceAPI.getiTunesSetting(DeviceHandle, "com.apple.iTunes");
+                    IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, iTunesSettings);
                     int xmlLength = 0;
                     IntPtr xmlDataPtr = IntPtr.Zero;
                     if (data != IntPtr.Zero)
@@ -933,16 +933,16 @@ namespace IPhoneConnector
             // length CoreFoundation reports. Returns null if the CFData cannot be created, and a
             // null databyte throws when Length is read.
             byte[] newbyte = null;
-            var httpBody = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, databyte, (uint)databyte.Length);
-            if (httpBody != IntPtr.Zero)
+            var cfData = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, databyte, (uint)databyte.Length);
+            if (cfData != IntPtr.Zero)
             {
-                IntPtr dataPtr = AppleMobileDeviceAPI.CFDataGetBytePtr(httpBody);
-                int datalenbufferNew = AppleMobileDeviceAPI.CFDataGetLength(httpBody);
-                newbyte = new byte[datalenbufferNew];
+                IntPtr dataPtr = AppleMobileDeviceAPI.CFDataGetBytePtr(cfData);
+                int dataLength = AppleMobileDeviceAPI.CFDataGetLength(cfData);
+                newbyte = new byte[dataLength];
                 if (dataPtr != IntPtr.Zero)
                 {
                     byte value;
-                    for (int i = 0; i < datalenbufferNew; i++)
+                    for (int i = 0; i < dataLength; i++)
                     {
                         value = Marshal.ReadByte(dataPtr, i);
                         newbyte[i] = value;
@@ -963,16 +963,16 @@ namespace IPhoneConnector
             {
                 if (databyte.Length > 0)
                 {
-                    var httpBody = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, databyte, (uint)databyte.Length);
-                    if (httpBody != IntPtr.Zero)
+                    var cfData = AppleMobileDeviceAPI.CFDataCreate(IntPtr.Zero, databyte, (uint)databyte.Length);
+                    if (cfData != IntPtr.Zero)
                     {
 
                         char[] errs = new char[1000];
                         // The parse result is not checked. If the input is not a plist, XML
                         // creation presumably fails and the method returns null.
-                        var tempbody = AppleMobileDeviceAPI.CFPropertyListCreateWithData(IntPtr.Zero, httpBody, 0, IntPtr.Zero, errs);
+                        var propertyList = AppleMobileDeviceAPI.CFPropertyListCreateWithData(IntPtr.Zero, cfData, 0, IntPtr.Zero, errs);
 
-                        IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, tempbody);
+                        IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, propertyList);
                         if (data != IntPtr.Zero)
                         {
                             int xmlLength = AppleMobileDeviceAPI.CFDataGetLength(data);
@@ -1014,7 +1014,7 @@ namespace IPhoneConnector
             }
         }
 
-        private void DeviceNotification2(IntPtr str, IntPtr user)
+        private void OnDeviceNotification(IntPtr str, IntPtr user)
         {
             // Only the sync-cancel notification is acted on. All other notifications are ignored.
             string notificationString = AppleMobileDeviceAPI.CFStringRefToStringA(str);
@@ -1181,7 +1181,7 @@ namespace IPhoneConnector
             // afc2 access mode. From 12.4 on, AFC uses the secure-context path.
             if (Device_VERSION < new Version("12.4"))
             {
-                success = OpenAfcStartService() == 0 ? true : false;
+                success = OpenAfcStartService() == 0;
             }
             else
             {
@@ -1344,7 +1344,7 @@ namespace IPhoneConnector
             AppleMobileDeviceAPI.AMDServiceConnectionGetSecureIOContextEx(soketid);
             if (ret == AppleMobileDeviceConstantV9.kAMDSuccess)
             {
-                DeviceHandleEventSink = new DeviceEventSink(DeviceNotification2);
+                DeviceHandleEventSink = new DeviceEventSink(OnDeviceNotification);
                 // The sink delegate is kept in a field rather than a local so the garbage
                 // collector cannot reclaim it while the native library still holds the callback
                 // pointer.
@@ -1493,12 +1493,12 @@ namespace IPhoneConnector
                     int number = this.AMDeviceStartSession();
                     if (number == 0)
                     {
-                        long asc_deskpho_id = 0;
+                        long afcSocketId = 0;
                         // The AFC service connection started here is not kept: it is invalidated
                         // and released at once. The call only checks whether AFC can be started again.
-                        this.StartSecureAFCService(ref asc_deskpho_id);
-                        if (asc_deskpho_id > 0 && AppleMobileDeviceAPI.AMDServiceConnectionInvalidateEx(asc_deskpho_id) == 0)
-                            AppleMobileDeviceAPI.CFReleaseEx(asc_deskpho_id);
+                        this.StartSecureAFCService(ref afcSocketId);
+                        if (afcSocketId > 0 && AppleMobileDeviceAPI.AMDServiceConnectionInvalidateEx(afcSocketId) == 0)
+                            AppleMobileDeviceAPI.CFReleaseEx(afcSocketId);
                     }
                 }
                 System.Threading.Thread.Sleep(2000);
@@ -1830,7 +1830,7 @@ namespace IPhoneConnector
             }
             IntPtr result = IntPtr.Zero;
             AppleMobileDeviceAPI.AMDeviceLookupApplications(DeviceHandle, options, ref result);
-            IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, (IntPtr)result);
+            IntPtr data = AppleMobileDeviceAPI.CFPropertyListCreateXMLData(IntPtr.Zero, result);
             int xmlLength = 0;
             IntPtr xmlDataPtr = IntPtr.Zero;
             if (data != IntPtr.Zero)

@@ -246,35 +246,35 @@ namespace IPhoneConnector
 
             // Send inter message(DLMessageVersionExchange)
             message = PListReadWrite.writeXml(new List<object> { "DLMessageVersionExchange", "DLVersionsOk", 100 });
-            var replyDict1 = SendMessageGetReply(message, true);
-            if (replyDict1 == null)
+            var versionReply = SendMessageGetReply(message, true);
+            if (versionReply == null)
             {
                 return null;
             }
 
             // Send inter message(SDMessageSyncDataClassWithDevice)
             message = PListReadWrite.writeXml(new List<object> { "SDMessageSyncDataClassWithDevice", domainName, "---", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), 106, "___EmptyParameterString___" });
-            var replyDictl = SendMessageGetReply(message, true);
-            if (replyDictl == null)
+            var syncReply = SendMessageGetReply(message, true);
+            if (syncReply == null)
             {
                 return null;
             }
 
             // Send inter message(SDMessageGetAllRecordsFromDevice)
             message = PListReadWrite.writeXml(new List<object> { "SDMessageGetAllRecordsFromDevice", domainName });
-            var replyDict2 = SendMessageGetReply(message, true);
-            if (replyDict2 == null)
+            var recordsReply = SendMessageGetReply(message, true);
+            if (recordsReply == null)
             {
                 return null;
             }
 
             // Send inter message(SDMessageAcknowledgeChangesFromDevice)
             message = PListReadWrite.writeXml(new List<object> { "SDMessageAcknowledgeChangesFromDevice", domainName });
-            List<object> replyDict3 = SendMessageGetReply(message, true);
+            List<object> acknowledgeReply = SendMessageGetReply(message, true);
             SendMsg = message;
 
             // Only the acknowledge reply is returned; SendMsg keeps the last message sent.
-            return replyDict3;
+            return acknowledgeReply;
         }
 		
 		
@@ -436,7 +436,7 @@ namespace IPhoneConnector
         /// </summary>
         private Dictionary<string, object> GetDictionaryFromReply(List<object> replyMessage)
         {
-            Dictionary<string, object> replyDict1 = null;
+            Dictionary<string, object> lastDictionary = null;
             if (replyMessage != null)
             {
                 foreach (object replyObj in replyMessage)
@@ -446,11 +446,11 @@ namespace IPhoneConnector
                     if (typeof(Dictionary<string, object>).IsAssignableFrom(replyObj.GetType()))
                     {
                         // Keep the last dictionary object, this is useful message.
-                        replyDict1 = (Dictionary<string, object>)replyObj;
+                        lastDictionary = (Dictionary<string, object>)replyObj;
                     }
                 }
             }
-            return replyDict1;
+            return lastDictionary;
         }
 
         #region For send message and reply to portland

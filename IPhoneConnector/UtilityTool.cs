@@ -4,9 +4,6 @@ using System.Text;
 
 namespace IPhoneConnector
 {
-    using System;
-    using System.Resources;
-
     /// <summary>
     /// Sends one binary plist and reads its framed reply on a raw connection, for callers outside
     /// MobileSyncService.
@@ -31,7 +28,7 @@ namespace IPhoneConnector
             // different devices.
             lock (lockObj)
             {
-                long socketEx = (long)socket;
+                long socketEx = socket;
                 ///////
                 // Send message
                 byte[] dataByte = PlistLib.PListReadWrite.writeBinary(data);
