@@ -313,9 +313,9 @@ namespace RestoreIPSW
             }
             else
             {
-                void* kCFBooleanFalse = (void*)(ulong)(*(Int64*)AppleMobileDeviceAPI.kCFBooleanFalse());
+                void* kCFBooleanFalse = (void*)(*(Int64*)AppleMobileDeviceAPI.kCFBooleanFalse());
 
-                AppleMobileDeviceAPI.CFDictionarySetValue(opts, (void*)AppleMobileDeviceAPI.StringToCFString("WaitForDeviceConnectionToFinishStateMachine"), (void*)kCFBooleanFalse);
+                AppleMobileDeviceAPI.CFDictionarySetValue(opts, (void*)AppleMobileDeviceAPI.StringToCFString("WaitForDeviceConnectionToFinishStateMachine"), kCFBooleanFalse);
             }
             // The delegate is kept in a static field so the garbage collector does not reclaim it
             // while native code may still call it.
@@ -337,12 +337,12 @@ namespace RestoreIPSW
         /// </summary>
         private static void AMRestoreCallBackHandler(IntPtr device, IntPtr data, IntPtr arg)
         {
-            object dixt = null;
+            object payload = null;
             try
             {
-                dixt = ConvertCFDictonary(device, data);
+                payload = ConvertCFDictonary(device, data);
                 //trigger for restore complete
-                if (dixt == null && operationList.Count > 0)
+                if (payload == null && operationList.Count > 0)
                 {
                     string lastOperation = operationList.Last();
                     // Complete is raised only if some event reported operation 18 at progress 100,
@@ -390,16 +390,16 @@ namespace RestoreIPSW
                 LogMessager.WriteInfo("AMRestoreCallBack ConvertCFDictonary Exception:" + ex.Message);
             }
           
-            if (dixt != null && dixt is Dictionary<string, object>)
+            if (payload != null && payload is Dictionary<string, object>)
             {
                 // Each parsed dictionary event raises the count that gates the retry, so by the
                 // time a restore fails after more than one event it reports Error instead of
                 // retrying.
                 restoreCallBackCount++;
+                string status = "";
                 string progress = "";
                 string operation = "";
-                string strOperation = "";
-                Dictionary<string, object> dict = dixt as Dictionary<string, object>;
+                Dictionary<string, object> dict = payload as Dictionary<string, object>;
                 Console.WriteLine("***********Restore result*****************");
                 foreach (var item in dict)
                 {
@@ -417,27 +417,24 @@ namespace RestoreIPSW
                 }
                 if (dict.ContainsKey("Status"))
                 {
-                    // The names are crossed: "Status" goes into progress and "Progress" into
-                    // operation, so the event's Status argument carries the status value and its
-                    // Progress argument carries the progress value.
-                    progress = dict["Status"] != null ? dict["Status"].ToString() : "";//Status
+                    status = dict["Status"] != null ? dict["Status"].ToString() : "";//Status
                 }
                 if (dict.ContainsKey("Progress"))
                 {
-                    operation = dict["Progress"] != null ? dict["Progress"].ToString() : "";//Progress
+                    progress = dict["Progress"] != null ? dict["Progress"].ToString() : "";//Progress
                 }
                 if (dict.ContainsKey("Operation"))
                 {
-                    strOperation = dict["Operation"] != null ? dict["Operation"].ToString() : "";//Operation
+                    operation = dict["Operation"] != null ? dict["Operation"].ToString() : "";//Operation
                     // The key has the form "Operation:Progress", for example "18:100", which is
                     // the form the completion checks above look for.
-                    var operationList_key = strOperation + ":" + operation;
+                    var operationList_key = operation + ":" + progress;
                     
                     operationList.Add(operationList_key);
                 }
                 dict = null;
                 // Raised for every parsed event, whether or not it holds an Operation key.
-                RestoreIPSWProgressEvent?.Invoke(progress, operation, strOperation);
+                RestoreIPSWProgressEvent?.Invoke(status, progress, operation);
             }
             else
             {
