@@ -857,8 +857,7 @@ namespace IPhoneConnector
                     {
                         for (int i = 0; i < length; ++i)
                         {
-                            var by = Marshal.ReadByte(cfDataBytePtr, i);
-                            buffer[i] = by;
+                            buffer[i] = Marshal.ReadByte(cfDataBytePtr, i);
                         }
                     }
                 }

@@ -907,11 +907,9 @@ namespace IPhoneConnector
                     byte[] bytes = new byte[xmlLength];
                     if (xmlDataPtr != IntPtr.Zero)
                     {
-                        byte value;
                         for (int i = 0; i < xmlLength; i++)
                         {
-                            value = Marshal.ReadByte(xmlDataPtr, i);
-                            bytes[i] = value;
+                            bytes[i] = Marshal.ReadByte(xmlDataPtr, i);
                         }
                     }
                     object plist = PlistLib.PListReadWrite.readPlist(bytes);
@@ -941,11 +939,9 @@ namespace IPhoneConnector
                 newbyte = new byte[dataLength];
                 if (dataPtr != IntPtr.Zero)
                 {
-                    byte value;
                     for (int i = 0; i < dataLength; i++)
                     {
-                        value = Marshal.ReadByte(dataPtr, i);
-                        newbyte[i] = value;
+                        newbyte[i] = Marshal.ReadByte(dataPtr, i);
                     }
                 }
             }
@@ -980,11 +976,9 @@ namespace IPhoneConnector
                             newbyte = new byte[xmlLength];
                             if (xmlDataPtr != IntPtr.Zero)
                             {
-                                byte value;
                                 for (int i = 0; i < xmlLength; i++)
                                 {
-                                    value = Marshal.ReadByte(xmlDataPtr, i);
-                                    newbyte[i] = value;
+                                    newbyte[i] = Marshal.ReadByte(xmlDataPtr, i);
                                 }
                             }
                         }

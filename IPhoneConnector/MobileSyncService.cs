@@ -569,7 +569,6 @@ namespace IPhoneConnector
 
                         //last byte.
                         replyLen -= everyCount;
-                        bytesData = null;
                         bytesData = new byte[replyLen];
                         everyCount = ReceiveMessage(socket_fd, bytesData, replyLen);
                     }

@@ -57,8 +57,7 @@ namespace IPhoneConnector
                     return null;
                 }
 
-                int receiveLen = -1;
-                receiveLen = BitConverter.ToInt32(ReByte(everyCountByte), 0);
+                int receiveLen = BitConverter.ToInt32(ReByte(everyCountByte), 0);
                 // A zero or negative length returns null.
                 if (receiveLen > 0)
                 {
@@ -111,8 +110,6 @@ namespace IPhoneConnector
 
                             //last byte.
                             nextRequestCount = receiveLen - realCount;
-                            receiveByte = null;
-
                             receiveByte = new byte[nextRequestCount];
                             everyCount = AppleMobileDeviceAPI.AMDServiceConnectionReceiveEx(socketEx, receiveByte, receiveByte.Length);
 
