@@ -141,7 +141,7 @@ namespace HttpLib
             //文件片数
             int chunkCount;
             //最后一片大小
-            int mainder;
+            int remainder;
 
             //检查文件是否已经存在
             if (File.Exists(fileSavePath))
@@ -156,11 +156,11 @@ namespace HttpLib
             //计算文件片数
             chunkCount = (int)(contentLength / bufferSize + 1);
             //计算最后一片大小
-            mainder = (int)(contentLength % bufferSize);
+            remainder = (int)(contentLength % bufferSize);
 
-            if (mainder == 0)
+            if (remainder == 0)
             {
-                mainder = loadEntity.ChunkSize;
+                remainder = loadEntity.ChunkSize;
                 chunkCount--;
             }
 
@@ -181,7 +181,7 @@ namespace HttpLib
                 file.Position = startPosition;
                 // Each pass requests the inclusive byte range [startPosition, startPosition +
                 // bufferSize - 1], so with a 1 MiB chunk size the first two requests cover
-                // 0-1048575 and 1048576-2097151. The last pass shrinks bufferSize to mainder
+                // 0-1048575 and 1048576-2097151. The last pass shrinks bufferSize to remainder
                 // before the range is built.
                 for (int i = 0; i < chunkCount; startPosition += bufferSize, i++)
                 {
@@ -194,7 +194,7 @@ namespace HttpLib
                     //最后一片
                     if (i == chunkCount - 1)
                     {
-                        bufferSize = mainder;
+                        bufferSize = remainder;
                     }
 
                     HttpReqNetClient http = new HttpReqNetClient(requestUrl, "GET");
